@@ -38,7 +38,7 @@ namespace Calnevex
             var marcadas = new HashSet<string>();
             // Only boardings with a ship are checked. Asignado returns "" for a cédula with no
             // payroll row or with ESTADO INACTIVO, and those lines are never asked about.
-            var h = lineas.Where(l => l.Movimiento == "EMBARQUE" && l.Barco != "").Select(l => new ts<Tripulacion.Linea, string>(l, Asignado(l.Cedula, barcos))).Where(x => x.A != "" && Txt.Norm(x.A) != Txt.Norm(x.L.Barco)).ToList();
+            var h = lineas.Where(l => l.Movimiento == "EMBARQUE" && l.Barco != "").Select(l => new { L = l, A = Asignado(l.Cedula, barcos) }).Where(x => x.A != "" && Txt.Norm(x.A) != Txt.Norm(x.L.Barco)).ToList();
             if (h.Count == 0) return marcadas;
             // The dialog lists at most 15 workers. With 18 it shows 15 and "… y 3 más".
             string det = string.Join("\n", h.Take(15).Select(x => "•  " + Nombre(x.L.Cedula) + ": asignado a " + x.A + "  →  embarca en " + x.L.Barco));

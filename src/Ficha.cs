@@ -430,7 +430,7 @@ public class Ficha {
             Db.Guardar(x, false);
         }
         // ----- caso clínico que abre seguimiento / referido -----
-        try { Casos.DesdeFicha(r.Id, this, F("motivo_fecha_atencion"), apt,
+        try { Casos.DesdeFicha(r.Id, ced, F("motivo_fecha_atencion"), apt,
             S("aptitud_observacion"), S("aptitud_limitacion"), ProximaValoracion, S("prof_nombres_apellidos")); } catch { }
 
         // ----- PDF automático -----

@@ -74,7 +74,7 @@ public class FormEvento : Form {
 
         var gMed = Tema.Grupo(this, "Atención médica", 16, 220, 968, 196);
         Tema.Lbl(gMed, "Examen físico:", 12, 26, 100); tExam = Tema.Txt(gMed, 116, 24, 838, true, 40);
-        Tema.Lbl(gMed, "Diagnóstico:", 12, 72, 100); cDx = Tema.Combo(gMed, 116, 70, 838);
+        Tema.Lbl(gMed, "Diagnóstico:", 12, 72, 100); cDx = Tema.Combo(gMed, 116, 70, 838, null, false);
         cDx.AutoCompleteMode = AutoCompleteMode.SuggestAppend; cDx.AutoCompleteSource = AutoCompleteSource.CustomSource;
         var c10 = new AutoCompleteStringCollection(); c10.AddRange(Cat.Cie10.Select(c => Cat.G(c, 0) + ": " + Cat.G(c, 1)).ToArray()); cDx.AutoCompleteCustomSource = c10;
         Tema.Lbl(gMed, "Procedimientos:", 12, 104, 100); tProc = Tema.Txt(gMed, 116, 102, 838);

@@ -50,7 +50,7 @@ namespace Calnevex
             graf.Paint += new PaintEventHandler(Dibujar);
             // The chart is laid out from the panel size, so any resize needs a full repaint.
             graf.Resize += delegate { graf.Invalidate(); };
-            grid = Ui.Grilla("Fecha|10", "Hora|7", "Turno|6", "Sistólica|8", "Diastólica|8", "FC|6", "Observaciones|40");
+            grid = Ui.Grilla(new[] { "Fecha|10", "Hora|7", "Turno|6", "Sistólica|8", "Diastólica|8", "FC|6", "Observaciones|40" });
             grid.Columns[0].SortMode = DataGridViewColumnSortMode.NotSortable;
 
             // Docked controls are laid out in reverse order of adding. The Fill grid is added

@@ -167,14 +167,14 @@ namespace Calnevex {
             return PermisosEspeciales.T.Filas.TryGetValue(r.Clave, out match) ? match : r;
         }
 
-        private void Nuevo(string tipo) { using (FormPermisoEspecial f = new FormPermisoEspecial(PermisosEspeciales.Nuevo(tipo))) f.ShowDialog(this); Recargar(); }
+        private void Nuevo(string tipo) { using (FormPermisoEspecial f = new FormPermisoEspecial(PermisosEspeciales.Nuevo(tipo, null), true, null)) f.ShowDialog(this); Recargar(); }
 
         private void Editar() {
             Registro r = Sel();
             if (r == null) return;
             // The dialog edits a copy. The grid's Registro stays unchanged until Recargar repaints
             // from the table.
-            using (FormPermisoEspecial f = new FormPermisoEspecial(r.Copia(), false)) f.ShowDialog(this);
+            using (FormPermisoEspecial f = new FormPermisoEspecial(r.Copia(), false, null)) f.ShowDialog(this);
             Recargar();
         }
 

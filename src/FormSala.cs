@@ -221,6 +221,7 @@ namespace Calnevex
                 ClaveBase.Mostrar(this);
             });
             menu.Items.Add("Importar nómina desde Excel (Talento Humano)...", null, (s, e) => ImportarNomina());
+            menu.Items.Add("Importar catálogos desde CALNEVEX.xlsm...", null, (s, e) => Importar());
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Hacer copia de seguridad de la base ahora", null, (s, e) => RespaldarAhora());
             menu.Items.Add("Abrir carpeta de copias de seguridad", null, (s, e) =>

@@ -35,7 +35,7 @@ namespace Calnevex
             Button cb = Tema.Btn(acc, "Cambios de barco (T. Humano)", 944, 12, 220, null, 34);
             Button bu = Tema.Btn(acc, "Actualizar", 1170, 12, 100, null, 34);
             Tema.Lbl(acc, "Barco:", 14, 56, 50);
-            cBarco = Tema.Combo(acc, 66, 54, 240);
+            cBarco = Tema.Combo(acc, 66, 54, 240, null);
             Tema.Lbl(acc, "Estado:", 322, 56, 52);
             cEstado = Tema.Combo(acc, 376, 54, 160, new object[]{"TODOS","EMBARCADO","DESEMBARCADO","SIN REGISTRO"}); cEstado.SelectedIndex = 0;
             chkPend = new CheckBox { Text = "Solo con pendientes (FEMO, certificado, baja, accidente, restricción)", Left = 552, Top = 54, Width = 470, Height = 26 };

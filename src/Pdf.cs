@@ -11,6 +11,7 @@ namespace Calnevex
     public class Pdf
     {
         public const float W = 595.28f, H = 841.89f; // A4
+        public static class Carta { public const float W = Pdf.W; }
         private static readonly Encoding Win = Encoding.GetEncoding(1252);
         private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
         // medición de texto con GDI+ (Arial, de métricas equivalentes a la Helvetica estándar de PDF)
@@ -50,7 +51,7 @@ namespace Calnevex
         private static string F(float v) { return v.ToString("0.##", Inv); }
 
         /// <summary>Ancho de un texto en Helvetica, medido con Arial en puntos.</summary>
-        public static float Ancho(string s, float size, bool bold)
+        public static float Ancho(string s, float size, bool bold = false)
         {
             if (string.IsNullOrEmpty(s)) return 0;
             // The cache key is size plus style. Fonts are never disposed and are shared through a

@@ -128,7 +128,7 @@ public class FormTexto : Form
         var lb = Tema.Lbl(this, mensaje, 16, 10, 430, false); lb.Height = 52;
         t = Tema.Txt(this, 16, 70, 428); t.Text = inicial ?? "";
         var ok = Tema.Btn(this, "Aceptar", 334, 120, 110, Tema.Verde); ok.Click += (s, e) => { DialogResult = DialogResult.OK; Close(); };
-        var no = Tema.Btn(this, "Cancelar", 214, 120); no.Click += (s, e) => Close();
+        var no = Tema.Btn(this, "Cancelar", 214, 120, 110); no.Click += (s, e) => Close();
         AcceptButton = ok;
     }
 }

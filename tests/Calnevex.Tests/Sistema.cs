@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Linq;
+using Calnevex;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Calnevex.Tests
+{
+    /// <summary>
+    /// A fresh test system, as an installer leaves it: a folder whose name contains PRUEBA, the base
+    /// built from semilla/ (as --crear-base-vacia does), its key prepared, the first-run wizard's data
+    /// applied (as --prueba-instalacion does) and the administrator logged in.
+    /// </summary>
+    public static class Sistema
+    {
+        public static string Raiz
+        {
+            get
+            {
+                for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+                    if (Directory.Exists(Path.Combine(d.FullName, "semilla")) && Directory.Exists(Path.Combine(d.FullName, "src"))) return d.FullName;
+                throw new DirectoryNotFoundException("semilla/");
+            }
+        }
+
+        public static Persona Nuevo()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "CALNEVEX_PRUEBA_" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Instalacion.CrearBaseVacia(dir, Path.Combine(Raiz, "semilla"));
+            Instalacion.CrearCarpetas(dir);
+            foreach (var f in Directory.GetFiles(Path.Combine(Raiz, "Plantillas")))
+                File.Copy(f, Path.Combine(dir, "Plantillas", Path.GetFileName(f)));
+            if (!ClaveBase.Preparar(null)) throw new Exception("No se pudo preparar la clave de la base.");
+            Db.Inicializar();
+            Cat.Cargar();
+            Instalacion.Aplicar(new DatosInstalacion
+            {
+                Empresa = "Industrias Demo S.A.", Ruc = "1790000000001", Actividad = "Pruebas", Logo = "",
+                Lugar = "Quito", FeriadoLocal = "06/12|Fundación de Quito",
+                AdminNombre = "Pérez Prueba Ana María", AdminIniciales = "AP", AdminCargo = "MEDICO OCUPACIONAL", AdminRegistro = "MSP-00000",
+                AdminCorreo = "medico@demo.example", Pin = "2468", CorreoServicio = "servicio@demo.example",
+                CorreoTTHH = "tthh@demo.example", CorreoGarita = "garita@demo.example"
+            });
+            var admin = Cat.PorIniciales("AP");
+            Sesion.Usuario = admin; Sesion.Modulo = "DM"; Db.Usuario = admin.Nombre;
+            return admin;
+        }
+
+        /// <summary>Adds an active worker to the payroll and returns it as Srv.Paciente reads it.</summary>
+        public static Paciente Trabajador(string ced, string apellidos, string nombres, string sexo = "MASCULINO", int anioNac = 1990)
+        {
+            var fila = Db.T("Nomina").Nuevo(ced);
+            var a = apellidos.Split(' '); var n = nombres.Split(' ');
+            fila.Set("NOMBRE COMPLETO", apellidos + " " + nombres);
+            fila.Set("APELLIDO_1", a[0]); fila.Set("APELLIDO_2", a.Length > 1 ? a[1] : "");
+            fila.Set("NOMBRE_1", n[0]); fila.Set("NOMBRE_2", n.Length > 1 ? n[1] : "");
+            fila.Set("FECHA_NACIMIENTO", new DateTime(anioNac, 5, 14)); fila.Set("SEXO", sexo);
+            fila.Set("PUESTO_TRABAJO", "OPERADOR"); fila.Set("DEPARTAMENTO", "PRODUCCIÓN");
+            fila.Set("NOMBRE_EMPRESA", "INDUSTRIAS DEMO S.A."); fila.Set("FECHA_INGRESO", new DateTime(2024, 1, 2));
+            fila.Set("CORREO", ced + "@demo.example"); fila.Set("ESTADO", "ACTIVO");
+            Db.Guardar(fila, false);
+            return Srv.Paciente(ced);
+        }
+    }
+}
