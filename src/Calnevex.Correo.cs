@@ -29,7 +29,7 @@ namespace Calnevex {
             // GetActiveObject throws and a new one is started.
             try { ol = Marshal.GetActiveObject("Outlook.Application"); } catch { }
             if (ol == null)
-                ol = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application") ?? throw new Exception("Outlook no está instalado en esta computadora."));
+                ol = Activator.CreateInstance(Type.GetType("Outlook.Application") ?? Type.GetTypeFromProgID("Outlook.Application") ?? throw new Exception("Outlook no está instalado en esta computadora."));
 
             // En una copia de la base esto no va a una persona: el correo trae la advertencia y va
             // con los destinatarios borrados, solo para probar cómo se vería.
@@ -61,7 +61,7 @@ namespace Calnevex {
             object ol = null;
             try { ol = Marshal.GetActiveObject("Outlook.Application"); } catch { }
             if (ol == null)
-                ol = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application") ?? throw new Exception("Outlook no está instalado en esta computadora."));
+                ol = Activator.CreateInstance(Type.GetType("Outlook.Application") ?? Type.GetTypeFromProgID("Outlook.Application") ?? throw new Exception("Outlook no está instalado en esta computadora."));
             object mail = Llamar(ol, "CreateItem", 0);
             Poner(mail, "To", para);
             Poner(mail, "Subject", asunto);

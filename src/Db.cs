@@ -237,7 +237,7 @@ namespace Calnevex
                 object cat = null;
                 try
                 {
-                    Type tipo = Type.GetTypeFromProgID("ADOX.Catalog");
+                    Type tipo = Type.GetType("ADOX.Catalog") ?? Type.GetTypeFromProgID("ADOX.Catalog");
                     if (tipo == null)
                         throw new Exception("No está instalado el motor de base de datos de Access (ACE).");
                     cat = Activator.CreateInstance(tipo);
@@ -260,7 +260,7 @@ namespace Calnevex
                     ultimo = ex is System.Reflection.TargetInvocationException && ex.InnerException != null
                         ? ex.InnerException : ex;
                 }
-                finally { if (cat != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(cat); }
+                finally { if (cat != null && System.Runtime.InteropServices.Marshal.IsComObject(cat)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cat); }
             }
             if (ultimo != null)
                 throw new Exception("No se pudo crear la base: " + ultimo.Message, ultimo);

@@ -125,7 +125,7 @@ namespace Calnevex
 
         static void GenerarUnaVez(string plantilla, Dictionary<string, object> valores, Dictionary<string, string> medidasPorRiesgo, string empresa, string rutaFicha, string rutaCertificado, DocQr qr)
         {
-            Type t = Type.GetTypeFromProgID("Excel.Application");
+            Type t = Type.GetType("Excel.Application") ?? Type.GetTypeFromProgID("Excel.Application");
             if (t == null) throw new Exception("Microsoft Excel no está instalado en esta computadora.");
             object app = null;
             object wb = null;
@@ -282,8 +282,8 @@ namespace Calnevex
                 // process can exit.
                 try { if (wb != null) C(wb, "Close", false); } catch { }
                 try { if (app != null) C(app, "Quit"); } catch { }
-                if (wb != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(wb);
-                if (app != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(app);
+                if (wb != null && System.Runtime.InteropServices.Marshal.IsComObject(wb)) System.Runtime.InteropServices.Marshal.ReleaseComObject(wb);
+                if (app != null && System.Runtime.InteropServices.Marshal.IsComObject(app)) System.Runtime.InteropServices.Marshal.ReleaseComObject(app);
                 GC.Collect(); GC.WaitForPendingFinalizers();
             }
         }
@@ -308,7 +308,7 @@ namespace Calnevex
 
         static void BrigadistaUnaVez(string plantilla, Dictionary<string, object> valores, string empresa, string rutaFicha, string rutaCertificado, DocQr qr)
         {
-            Type t = Type.GetTypeFromProgID("Excel.Application");
+            Type t = Type.GetType("Excel.Application") ?? Type.GetTypeFromProgID("Excel.Application");
             if (t == null) throw new Exception("Microsoft Excel no está instalado en esta computadora.");
             object app = null;
             object wb = null;
@@ -409,8 +409,8 @@ namespace Calnevex
             {
                 try { if (wb != null) C(wb, "Close", false); } catch { }
                 try { if (app != null) C(app, "Quit"); } catch { }
-                if (wb != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(wb);
-                if (app != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(app);
+                if (wb != null && System.Runtime.InteropServices.Marshal.IsComObject(wb)) System.Runtime.InteropServices.Marshal.ReleaseComObject(wb);
+                if (app != null && System.Runtime.InteropServices.Marshal.IsComObject(app)) System.Runtime.InteropServices.Marshal.ReleaseComObject(app);
                 GC.Collect(); GC.WaitForPendingFinalizers();
             }
         }

@@ -199,11 +199,11 @@ namespace Calnevex {
             GroupBox gF = Gb(tp, "F. Examen físico regional (marque si hay evidencia de patología)", 10, 168, 1010, 350);
             int col = 0, y = 24;
             string sec = "";
-            // Examen is walked in order, and a section title is emitted whenever the section text
-            // changes. Items of one section must therefore stay contiguous in the catalog.
-            foreach (var e in Examen) {
+            // FichaCampos.ExamenFisico is walked in order, and a section title is emitted whenever
+            // the section text changes. Items of one section must therefore stay contiguous in the catalog.
+            foreach (var e in FichaCampos.ExamenFisico) {
                 if (e[1] != sec) {
-                    int cnt = Examen.Count(x => x[1] == e[1]);
+                    int cnt = FichaCampos.ExamenFisico.Count(x => x[1] == e[1]);
                     // Before a section starts, the title plus all of its items (cnt + 1 rows of 22
                     // px) must fit above 336 inside the 350-high group. If they don't, the section
                     // starts at the top of the next 200-px column, so a section is never split
@@ -240,49 +240,6 @@ namespace Calnevex {
             L(gH, "Código / ID:", 660, 30, 90); T(gH, "prof_codigo_medico", 752, 28, 160);
             Fn(gH);
         }
-
-        // ===================== Catálogo de examen físico =====================
-        private static readonly string[][] Examen = new[] {
-            new[] { "exf_piel_cicatrices", "1. Piel", "a. Cicatrices" },
-            new[] { "exf_piel_faneras", "1. Piel", "c. Piel y faneras" },
-            new[] { "exf_ojos_parpados", "2. Ojos", "a. Párpados" },
-            new[] { "exf_ojos_conjuntivas", "2. Ojos", "b. Conjuntivas" },
-            new[] { "exf_ojos_pupilas", "2. Ojos", "c. Pupilas" },
-            new[] { "exf_ojos_cornea", "2. Ojos", "d. Córnea" },
-            new[] { "exf_ojos_motilidad", "2. Ojos", "e. Motilidad" },
-            new[] { "exf_oido_conducto_auditivo", "3. Oído", "a. C. auditivo externo" },
-            new[] { "exf_oido_pabellon", "3. Oído", "b. Pabellón" },
-            new[] { "exf_oido_timpanos", "3. Oído", "c. Tímpanos" },
-            new[] { "exf_orofaringe_labios", "4. Orofaringe", "a. Labios" },
-            new[] { "exf_orofaringe_lengua", "4. Orofaringe", "b. Lengua" },
-            new[] { "exf_orofaringe_faringe", "4. Orofaringe", "c. Faringe" },
-            new[] { "exf_orofaringe_amigdalas", "4. Orofaringe", "d. Amígdalas" },
-            new[] { "exf_orofaringe_dentadura", "4. Orofaringe", "e. Dentadura" },
-            new[] { "exf_nariz_tabique", "5. Nariz", "a. Tabique" },
-            new[] { "exf_nariz_cornetes", "5. Nariz", "b. Cornetes" },
-            new[] { "exf_nariz_mucosas", "5. Nariz", "c. Mucosas" },
-            new[] { "exf_nariz_senos_paranasales", "5. Nariz", "d. Senos paranasales" },
-            new[] { "exf_cuello_tiroides_masas", "6. Cuello", "a. Tiroides / masas" },
-            new[] { "exf_cuello_movilidad", "6. Cuello", "b. Movilidad" },
-            new[] { "exf_torax_mamas", "7-8. Tórax", "a. Mamas" },
-            new[] { "exf_torax_pulmones", "7-8. Tórax", "a. Pulmones" },
-            new[] { "exf_torax_corazon", "7-8. Tórax", "b. Corazón" },
-            new[] { "exf_torax_parrilla_costal", "7-8. Tórax", "c. Parrilla costal" },
-            new[] { "exf_abdomen_visceras", "9. Abdomen", "a. Vísceras" },
-            new[] { "exf_abdomen_pared", "9. Abdomen", "b. Pared abdominal" },
-            new[] { "exf_columna_flexibilidad", "10. Columna", "a. Flexibilidad" },
-            new[] { "exf_columna_desviacion", "10. Columna", "b. Desviación" },
-            new[] { "exf_columna_dolor", "10. Columna", "c. Dolor" },
-            new[] { "exf_pelvis_general", "11. Pelvis", "a. Pelvis" },
-            new[] { "exf_pelvis_genitales", "11. Pelvis", "b. Genitales" },
-            new[] { "exf_extremidades_vascular", "12. Extremidades", "a. Vascular" },
-            new[] { "exf_extremidades_superiores", "12. Extremidades", "b. Miembros superiores" },
-            new[] { "exf_extremidades_inferiores", "12. Extremidades", "c. Miembros inferiores" },
-            new[] { "exf_neurologico_fuerza", "13. Neurológico", "a. Fuerza" },
-            new[] { "exf_neurologico_sensibilidad", "13. Neurológico", "b. Sensibilidad" },
-            new[] { "exf_neurologico_marcha", "13. Neurológico", "c. Marcha" },
-            new[] { "exf_neurologico_reflejos", "13. Neurológico", "d. Reflejos" }
-        };
 
         // ===================== Cargar / Leer / Guardar =====================
         private void Cambio() {

@@ -91,8 +91,8 @@ namespace Calnevex
                 using (FormCita f = new FormCita(null))
                 {
                     // A leave case preloads the appointment type REINTEGRO, and anything else
-                    // preloads CONSULTAS DISPENSARIO.
-                    f.Precargar(r["CEDULA"], r["TIPO"] == "REPOSO" ? "REINTEGRO" : "CONSULTAS DISPENSARIO");
+                    // preloads CONSULTAS DISPENSARIO (Agenda.TipoSugerido).
+                    f.Precargar(r["CEDULA"], Agenda.TipoSugerido(r));
                     f.ShowDialog(this);
                 }
             };

@@ -125,6 +125,18 @@ namespace Calnevex
             // and d[3] = 0x01 give 365 days.
             int puestos = d[1], supD = d[2] | (d[3] << 8);
             var firma = d.Skip(4).Take(64).ToArray();
+            if (!FirmaValida(Mensaje(codigoEquipo, puestos, supD), firma)) return null;
+            // A signed seat count of 0 is treated as 1. Zero support days means there is no
+            // support end date.
+            return new Estado { Activa = true, Puestos = Math.Max(1, puestos),
+                SoporteHasta = supD > 0 ? Epoca.AddDays(supD) : DateTime.MinValue,
+                Codigo = Limpio(activacion) };
+        }
+
+        /// <summary>True si la firma (ECDSA P-256, SHA-256) de los datos es del proveedor, según la
+        /// clave pública de arriba. Cualquier error (también en Mono, donde CngKey no existe) es false.</summary>
+        public static bool FirmaValida(byte[] datos, byte[] firma)
+        {
             try
             {
                 byte[] q = Convert.FromBase64String(ClavePublica);
@@ -132,15 +144,10 @@ namespace Calnevex
                 using (var ecdsa = new System.Security.Cryptography.ECDsaCng(pub))
                 {
                     ecdsa.HashAlgorithm = System.Security.Cryptography.CngAlgorithm.Sha256;
-                    if (!ecdsa.VerifyData(Mensaje(codigoEquipo, puestos, supD), firma)) return null;
+                    return ecdsa.VerifyData(datos, firma);
                 }
             }
-            catch { return null; }
-            // A signed seat count of 0 is treated as 1. Zero support days means there is no
-            // support end date.
-            return new Estado { Activa = true, Puestos = Math.Max(1, puestos),
-                SoporteHasta = supD > 0 ? Epoca.AddDays(supD) : DateTime.MinValue,
-                Codigo = Limpio(activacion) };
+            catch { return false; }
         }
 
         public static string Instalacion()

@@ -741,7 +741,7 @@ namespace Calnevex
             try
             {
                 Sincronizar();
-                var tipoXl = Type.GetTypeFromProgID("Excel.Application");
+                var tipoXl = Type.GetType("Excel.Application") ?? Type.GetTypeFromProgID("Excel.Application");
                 if (tipoXl == null) throw new Exception("Excel no está instalado.");
                 app = Activator.CreateInstance(tipoXl);
                 S(app, "Visible", false);
@@ -891,8 +891,8 @@ namespace Calnevex
                 // calls, otherwise the hidden EXCEL.EXE process can stay alive after the import.
                 try { if (wb != null) C(wb, "Close", false); } catch { }
                 try { if (app != null) C(app, "Quit"); } catch { }
-                if (wb != null) Marshal.ReleaseComObject(wb);
-                if (app != null) Marshal.ReleaseComObject(app);
+                if (wb != null && Marshal.IsComObject(wb)) Marshal.ReleaseComObject(wb);
+                if (app != null && Marshal.IsComObject(app)) Marshal.ReleaseComObject(app);
                 GC.Collect(); GC.WaitForPendingFinalizers();
             }
         }

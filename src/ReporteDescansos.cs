@@ -559,7 +559,7 @@ namespace Calnevex
             try { app = Marshal.GetActiveObject("Outlook.Application"); } catch { }
             if (app == null)
             {
-                Type t = Type.GetTypeFromProgID("Outlook.Application");
+                Type t = Type.GetType("Outlook.Application") ?? Type.GetTypeFromProgID("Outlook.Application");
                 if (t == null) throw new Exception("Outlook no está instalado en esta computadora.");
                 app = Activator.CreateInstance(t);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Calnevex;
 using Xunit;
 
@@ -15,15 +16,9 @@ namespace Calnevex.Tests
     /// </summary>
     public static class Sistema
     {
-        public static string Raiz
-        {
-            get
-            {
-                for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-                    if (Directory.Exists(Path.Combine(d.FullName, "semilla")) && Directory.Exists(Path.Combine(d.FullName, "src"))) return d.FullName;
-                throw new DirectoryNotFoundException("semilla/");
-            }
-        }
+        /// <summary>The repository root (holding semilla/ and Plantillas/), found from this file's path.</summary>
+        public static string Raiz { get { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Aqui()), "..", "..")); } }
+        static string Aqui([CallerFilePath] string ruta = "") { return ruta; }
 
         public static Persona Nuevo()
         {
