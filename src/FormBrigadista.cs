@@ -87,7 +87,8 @@ namespace Calnevex {
                 string[] gr = grupos.FirstOrDefault(g2 => g2.Contains(campo));
                 // The new state is read before the group is cleared, because clearing also
                 // unchecks this button.
-                bool marcar = !r.Checked;
+                // Mono invierte Checked antes de Click aunque AutoCheck esté apagado.
+                bool marcar = Type.GetType("Mono.Runtime") != null ? r.Checked : !r.Checked;
                 // A button found in no group just toggles without affecting others.
                 if (gr != null) foreach (string o in gr) ((RadioButton)campos[o]).Checked = false;
                 r.Checked = marcar;

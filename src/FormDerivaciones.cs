@@ -103,7 +103,7 @@ namespace Calnevex
             // user through Accion.
             if (!Seg.HayFecha(d.Fecha("FECHA_CITA")))
                 throw new Exception("La derivación todavía no tiene fecha de cita.");
-            Process.Start(Seg.EnlaceWhatsApp(d));
+            Ui.Abrir(Seg.EnlaceWhatsApp(d));
             if (Tema.Pregunta(w, "Se abrió WhatsApp con el mensaje listo. Revíselo y presione Enviar." +
                 "\n\n¿Se envió el mensaje? (se marcará como ENVIADO)"))
             {

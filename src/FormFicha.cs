@@ -159,7 +159,8 @@ namespace Calnevex
                 // A field not registered with Grupo gets gr == null and toggles alone, with no
                 // partner cleared.
                 var gr = grupos.FirstOrDefault(gp => gp.Contains(campo));
-                var estabaMarcado = rb.Checked;
+                // Mono invierte Checked antes de Click aunque AutoCheck esté apagado.
+                var estabaMarcado = Type.GetType("Mono.Runtime") != null ? !rb.Checked : rb.Checked;
                 // Every member of the group, including this button, is cleared first, and then
                 // this one is set to the opposite of its state before the click. Clicking a
                 // checked button therefore leaves the whole group empty.

@@ -329,16 +329,21 @@ namespace Calnevex
             Action<Form, string> snap = (f, nombre) =>
             {
                 // Forms are placed far off screen so the screenshots never show on the desktop.
-                f.StartPosition = FormStartPosition.Manual; f.Location = new Point(-6000, -6000);
+                // Mono's DrawToBitmap paints no child control and nothing off screen: there the
+                // form is shown at the screen's corner and copied from the screen.
+                var fuera = Type.GetType("Mono.Runtime") == null ? new Point(-6000, -6000) : Point.Empty;
+                f.StartPosition = FormStartPosition.Manual; f.Location = fuera;
                 f.ShowInTaskbar = false; f.Show();
                 // The position is set again after Show in case the window manager moved the form
                 // when showing it.
-                f.Location = new Point(-6000, -6000); // redescuenta si el gestor reubica la ventana al mostrarla
+                f.Location = fuera; // redescuenta si el gestor reubica la ventana al mostrarla
                 // The pause and the two DoEvents calls let the form finish painting before
                 // DrawToBitmap copies it.
                 Application.DoEvents(); Thread.Sleep(300); Application.DoEvents();
-                using (var bmp = new Bitmap(f.Width, f.Height)) { f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height)); bmp.Save(Path.Combine(dir, nombre + ".png")); }
-                f.Close(); f.Dispose();
+                using (var bmp = new Bitmap(f.Width, f.Height)) { if (fuera.X < 0) f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height)); else using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(f.Location, Point.Empty, f.Size); bmp.Save(Path.Combine(dir, nombre + ".png")); }
+                // Disposed without Close: closing FormSala would send the sick-leave report to HR
+                // and show its message, and the screenshot mode asks nothing.
+                f.Dispose();
             };
             snap(new FormPrimerArranque(), "0_primer_arranque");
             snap(new FormLicencia(Licencia.Actual(), true), "0b_licencia");

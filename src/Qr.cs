@@ -31,9 +31,13 @@ namespace Calnevex
         /// <summary>Imagen del QR (con su zona quieta) para pegarla en la hoja de Excel.</summary>
         public static Bitmap Imagen(string texto, int pixelesPorModulo)
         {
+            // El BMP lo arma QRCoder módulo a módulo; el renderizador de GDI+ ensancha los módulos
+            // oscuros un píxel en Mono.
             using (QRCodeData d = Datos(texto))
-            using (var q = new QRCode(d))
-                return q.GetGraphic(pixelesPorModulo, Color.Black, Color.White, true);
+            using (var q = new BitmapByteQRCode(d))
+            using (var ms = new System.IO.MemoryStream(q.GetGraphic(pixelesPorModulo)))
+            using (var b = new Bitmap(ms))
+                return new Bitmap(b);
         }
     }
 }

@@ -76,12 +76,13 @@ namespace Calnevex
             public List<string> AltoRiesgo = new List<string>();
         }
 
-        static void Contar(ResumenEvaluados ev, string nivel, int n)
+        // MUY ALTO cuenta como alto y SIN CONSUMO como bajo; sin nivel no cuenta.
+        static void Contar(ResumenEvaluados ev, string nivel)
         {
             string x = Txt.Norm(nivel);
-            if (x.Contains("ALTO")) ev.Alto += n;
-            else if (x.Contains("MEDIO")) ev.Medio += n;
-            else if (x == "BAJO" || x == DiagnosticoConsumo.SIN) ev.Bajo += n;
+            if (x.Contains("ALTO")) ev.Alto++;
+            else if (x.Contains("MEDIO")) ev.Medio++;
+            else if (x == "BAJO" || x == DiagnosticoConsumo.SIN) ev.Bajo++;
         }
 
         /// <summary>Personas evaluadas en el año: por trabajador, una vez por cédula con su resultado
@@ -110,11 +111,11 @@ namespace Calnevex
             }
             else anonimos.AddRange(Psicosocial.Filas(anio, emp).Select(p => p["NIVEL"]));
             ev.Agregados += anonimos.Count;
-            foreach (var n in anonimos) Contar(ev, n, 1);
+            foreach (var n in anonimos) Contar(ev, n);
             foreach (var u in indiv.GroupBy(x => x.Ced).Select(g => g.OrderByDescending(x => x.F).First()))
             {
                 ev.Individuales++;
-                Contar(ev, u.Nivel, 1);
+                Contar(ev, u.Nivel);
                 if (Txt.Norm(u.Nivel).Contains("ALTO")) ev.AltoRiesgo.Add(u.Ced);
             }
             return ev;

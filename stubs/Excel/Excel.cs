@@ -384,7 +384,15 @@ namespace Excel
                     }
                     IGrouping<int, KeyValuePair<long, Celda>> fila;
                     if (!porFila.TryGetValue(f, out fila)) continue;
-                    string texto = string.Join("    ", fila.OrderBy(kv => kv.Key).Select(kv => Texto(kv.Value.Valor, kv.Value.Fecha).Trim()));
+                    // Las celdas de una fila van seguidas; un salto de varias columnas (otro bloque de la hoja) se marca con «|».
+                    string texto = "";
+                    int antes = 0;
+                    foreach (var kv in fila.OrderBy(kv => kv.Key))
+                    {
+                        int c = (int)(kv.Key & 0xFFFF);
+                        texto += (antes == 0 ? "" : c - antes > 3 ? "   |   " : "    ") + Texto(kv.Value.Valor, kv.Value.Fecha).Trim();
+                        antes = c;
+                    }
                     foreach (var parte in texto.Replace("\r\n", "\n").Split('\n'))
                     {
                         string linea = "";

@@ -149,6 +149,22 @@ namespace Calnevex.Tests
             Assert.Contains("/Image", Latin1(r.PdfCertificado));
         }
 
+        // job 17: without the template the ficha is still saved; only the PDFs are missing
+        [Fact]
+        public void FichaFemo_SinPlantillaGuardaLaFilaYAvisa()
+        {
+            Persona medico = Sistema.Nuevo();
+            var p = Sistema.Trabajador("0912345678", "Loor Vera", "Juan Carlos");
+            File.Delete(ExcelFicha.Plantilla);
+            var f = Ficha.ParaCita(Srv.NuevaCita(p, "PERIODICO", "DM", medico, medico, new Dictionary<string, object>()), medico);
+
+            var r = f.Guardar(medico);
+
+            Assert.Contains("Plantilla_FEMO.xlsx", r.ErrorPdf);
+            Assert.Null(r.PdfCertificado);
+            Assert.True(Db.T("Fichas").Filas.ContainsKey(r.Id));
+        }
+
         // job 18: a special-work ficha gives the ficha PDF and its certificate with the QR
         [Fact]
         public void FichaBrigadista_TrabajosEspecialesDaFichaYCertificado()
@@ -185,6 +201,16 @@ namespace Calnevex.Tests
             Assert.Contains("MDT-2017-0082", a["REQUISITO"]);
             Assert.Equal(Pat.REPROGRAMADO, Pat.TA.Filas["2026-PS-02"]["ESTADO"]);
             Assert.Equal(Pat.CANCELADO, Pat.TA.Filas["2026-PS-03"]["ESTADO"]);
+        }
+
+        // job 57: a workbook without the CRONOGRAMA_MAESTRO table is refused and imports nothing
+        [Fact]
+        public void Pat_SinCronogramaNoImporta()
+        {
+            Sistema.Nuevo();
+
+            Assert.ThrowsAny<Exception>(() => Pat.Importar(ExcelFicha.Plantilla, 2026));
+            Assert.Empty(Pat.Actividades);
         }
     }
 }
