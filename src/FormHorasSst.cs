@@ -35,6 +35,9 @@ namespace Calnevex
             // A value that is not in the combo list would otherwise raise a dialog for every cell.
             g.DataError += (s, e) => { e.ThrowException = false; };
             Controls.Add(g);
+            // Mono creates the BindingContext on the first edit of a combo cell and that ends the
+            // edit, so the first company could not be chosen; it is created here beforehand.
+            g.BindingContext = BindingContext;
 
             try { Db.Sincronizar("SstHoras"); } catch { }
             foreach (var r in Sst.TH.Filas.Values.OrderByDescending(x => x.Num("AÑO")).ThenByDescending(x => x.Num("MES")))

@@ -255,7 +255,9 @@ namespace Calnevex
             fila.Set("NOMBRE_1", "JUAN"); fila.Set("NOMBRE_2", "CARLOS");
             fila.Set("FECHA_NACIMIENTO", new DateTime(1990, 5, 14)); fila.Set("SEXO", "MASCULINO");
             fila.Set("PUESTO_TRABAJO", "OPERADOR DE PRUEBA"); fila.Set("DEPARTAMENTO", "PRODUCCIÓN");
-            fila.Set("NOMBRE_EMPRESA", "INDUSTRIAS DEMO S.A."); fila.Set("FECHA_INGRESO", new DateTime(2024, 1, 2));
+            // The patient works for the company just installed, so --empresa-prueba also routes
+            // the HR and gate mails to its addresses.
+            fila.Set("NOMBRE_EMPRESA", Cat.G(Cat.Empresas[0], 0)); fila.Set("FECHA_INGRESO", new DateTime(2024, 1, 2));
             fila.Set("CORREO", "juan.prueba@demo.example"); fila.Set("ESTADO", "ACTIVO");
             Db.Guardar(fila, false);
             var pac = Srv.Paciente("0000000019");
@@ -338,7 +340,7 @@ namespace Calnevex
                 // when showing it.
                 f.Location = fuera; // redescuenta si el gestor reubica la ventana al mostrarla
                 // The pause and the two DoEvents calls let the form finish painting before
-                // DrawToBitmap copies it.
+                // it is copied.
                 Application.DoEvents(); Thread.Sleep(300); Application.DoEvents();
                 using (var bmp = new Bitmap(f.Width, f.Height)) { if (fuera.X < 0) f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height)); else using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(f.Location, Point.Empty, f.Size); bmp.Save(Path.Combine(dir, nombre + ".png")); }
                 // Disposed without Close: closing FormSala would send the sick-leave report to HR

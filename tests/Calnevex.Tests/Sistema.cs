@@ -38,6 +38,8 @@ namespace Calnevex.Tests
                 AdminCorreo = "medico@demo.example", Pin = "2468", CorreoServicio = "servicio@demo.example",
                 CorreoTTHH = "tthh@demo.example", CorreoGarita = "garita@demo.example"
             });
+            // The update channel points at this machine, so no test asks the vendor's host.
+            Db.GuardarConfig("ACTUALIZACIONES_URL", new Uri(Path.Combine(dir, "version.json")).AbsoluteUri);
             var admin = Cat.PorIniciales("AP");
             Sesion.Usuario = admin; Sesion.Modulo = "DM"; Db.Usuario = admin.Nombre;
             return admin;

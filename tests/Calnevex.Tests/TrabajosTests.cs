@@ -388,6 +388,21 @@ namespace Calnevex.Tests
         }
 
         [Fact]
+        public void Horas_trabajadas_la_empresa_se_elige_ya_en_la_primera_fila()
+        {
+            Nuevo();
+            using (var f = new FormHorasSst())
+            {
+                f.Show();
+                var g = f.Controls.OfType<System.Windows.Forms.DataGridView>().Single();
+                g.CurrentCell = g.Rows[g.NewRowIndex].Cells[2];
+                Assert.True(g.BeginEdit(true));
+                Assert.IsAssignableFrom<System.Windows.Forms.ComboBox>(g.EditingControl);
+                f.Close();
+            }
+        }
+
+        [Fact]
         public void Dias_habiles_perdidos_del_evento_sin_fin_de_semana_ni_feriado()
         {
             Nuevo();
