@@ -4,6 +4,7 @@ using System.IO;
 using System.Security.Cryptography;
 using Calnevex;
 using Xunit;
+using static Calnevex.Tests.Sistema;
 
 namespace Calnevex.Tests
 {
@@ -11,7 +12,6 @@ namespace Calnevex.Tests
     /// read through file:// (never Canal.Url).</summary>
     public class ActualizacionesTests
     {
-        static int Programa(params string[] args) { return (int)typeof(Actualizaciones).Assembly.EntryPoint.Invoke(null, new object[] { args }); }
 
         static string Carpeta()
         {

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Calnevex;
 using Xunit;
+using static Calnevex.Tests.Sistema;
 
 namespace Calnevex.Tests
 {
@@ -21,39 +22,6 @@ namespace Calnevex.Tests
         static string Semilla { get { return Path.Combine(Sistema.Raiz, "semilla"); } }
 
         static string Carpeta(string nombre) { return Path.Combine(Path.GetTempPath(), nombre + "_" + Guid.NewGuid().ToString("N").Substring(0, 8)); }
-
-        static int Programa(params string[] args) { return (int)typeof(Cfg).Assembly.EntryPoint.Invoke(null, new object[] { args }); }
-
-        static T Campo<T>(object f, string nombre) { return (T)f.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
-
-        static void Llamar(object f, string metodo) { f.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null); }
-
-        /// <summary>The user at the screen: each modal dialog gets the next answer, typed when it is
-        /// digits (a PIN box), otherwise as the button pressed (OK, Yes, No, Cancel). A dialog nobody
-        /// expected is closed and makes the test fail.</summary>
-        static void Responder(Action accion, params string[] respuestas)
-        {
-            var cola = new Queue<string>(respuestas);
-            int inesperados = 0;
-            Form ultima = null;
-            using (var t = new System.Windows.Forms.Timer { Interval = 150 })
-            {
-                t.Tick += (s, e) =>
-                {
-                    var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
-                    if (f == null || f == ultima) return;
-                    ultima = f;
-                    if (cola.Count == 0) { inesperados++; f.DialogResult = DialogResult.Cancel; return; }
-                    string r = cola.Dequeue();
-                    if (char.IsDigit(r[0])) { f.Controls.OfType<TextBox>().First().Text = r; ((Button)f.AcceptButton).PerformClick(); }
-                    else f.DialogResult = (DialogResult)Enum.Parse(typeof(DialogResult), r);
-                };
-                t.Start();
-                accion();
-            }
-            Assert.Empty(cola);
-            Assert.Equal(0, inesperados);
-        }
 
         /// <summary>A base from semilla/ with its key, before the first-run wizard (no staff yet).</summary>
         static void BaseSinPersonal()

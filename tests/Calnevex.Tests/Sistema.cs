@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Calnevex;
 using Xunit;
@@ -44,6 +47,49 @@ namespace Calnevex.Tests
             Sesion.Usuario = admin; Sesion.Modulo = "DM"; Db.Usuario = admin.Nombre;
             return admin;
         }
+
+        /// <summary>Runs the program as its command line does (Program.Main) and returns the exit code.</summary>
+        public static int Programa(params string[] args) { return (int)typeof(Cfg).Assembly.EntryPoint.Invoke(null, new object[] { args }); }
+
+        public static T Campo<T>(object f, string nombre) { return (T)f.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
+
+        public static void Llamar(object f, string metodo) { f.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null); }
+
+        /// <summary>The user at the screen: each time a modal window comes to the top while 'accion'
+        /// runs, the next step acts on it. A window left over when the steps are used up is closed
+        /// with Abort and makes the test fail.</summary>
+        public static void Ventanas(Action accion, params Action<Form>[] pasos)
+        {
+            var cola = new Queue<Action<Form>>(pasos);
+            int sobran = 0;
+            Form ultima = null;
+            using (var t = new System.Windows.Forms.Timer { Interval = 150 })
+            {
+                t.Tick += (s, e) =>
+                {
+                    var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
+                    if (f == null || f == ultima) return;
+                    ultima = f;
+                    if (cola.Count == 0) { sobran++; f.DialogResult = DialogResult.Abort; return; }
+                    // The step runs after this tick returns, so a message it opens gets the next tick.
+                    var paso = cola.Dequeue();
+                    f.BeginInvoke((Action)(() => paso(f)));
+                };
+                t.Start();
+                accion();
+            }
+            Assert.Empty(cola);
+            Assert.Equal(0, sobran);
+        }
+
+        /// <summary>Ventanas with plain answers: digits are typed into the dialog's box (a PIN) and
+        /// accepted, any other answer is the button pressed (OK, Yes, No, Cancel).</summary>
+        public static void Responder(Action accion, params string[] respuestas)
+        {
+            Ventanas(accion, respuestas.Select(r => char.IsDigit(r[0]) ? Teclear(r) : f => f.DialogResult = (DialogResult)Enum.Parse(typeof(DialogResult), r)).ToArray());
+        }
+
+        public static Action<Form> Teclear(string texto) { return f => { f.Controls.OfType<TextBox>().First().Text = texto; ((Button)f.AcceptButton).PerformClick(); }; }
 
         /// <summary>Adds an active worker to the payroll and returns it as Srv.Paciente reads it.</summary>
         public static Paciente Trabajador(string ced, string apellidos, string nombres, string sexo = "MASCULINO", int anioNac = 1990)
