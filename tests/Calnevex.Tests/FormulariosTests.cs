@@ -5,13 +5,13 @@ using System.Reflection;
 using System.Windows.Forms;
 using Calnevex;
 using Xunit;
+using static Calnevex.Tests.Sistema;
 
 namespace Calnevex.Tests
 {
     /// <summary>Blood-pressure control, periodic-exam surveillance and survey mode: jobs 28, 29 and 53 of JOBS.md.</summary>
     public class FormulariosTests
     {
-        static object Campo(object f, string nombre) { return f.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
 
         static void Ficha(string ced, DateTime atencion, string apellido = "")
         {
@@ -29,8 +29,8 @@ namespace Calnevex.Tests
             var p = Sistema.Trabajador("0912345678", "Loor Vera", "Juan Carlos");
             using (var f = new FormHtaPaciente(null))
             {
-                ((TextBox)Campo(f, "tCed")).Text = p.Cedula;
-                ((TextBox)Campo(f, "tPeso")).Text = "70"; ((TextBox)Campo(f, "tTalla")).Text = "175";
+                Campo<TextBox>(f, "tCed").Text = p.Cedula;
+                Campo<TextBox>(f, "tPeso").Text = "70"; Campo<TextBox>(f, "tTalla").Text = "175";
                 f.GetType().GetMethod("Guardar", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
                 Assert.Equal(p.Cedula, f.Cedula);
             }

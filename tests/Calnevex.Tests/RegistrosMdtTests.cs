@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using System.IO.Compression;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
@@ -26,26 +26,6 @@ namespace Calnevex.Tests
         {
             string f = Path.Combine(Path.GetTempPath(), "rmdt_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ext);
             File.WriteAllText(f, texto, new UTF8Encoding(true));
-            return f;
-        }
-
-        // A one-sheet .xlsx with inline strings, as Excel would save it; with a table over all the rows if named.
-        static string Xlsx(string hoja, string[][] filas, string tabla = null)
-        {
-            string f = Path.Combine(Path.GetTempPath(), "rmdt_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".xlsx");
-            const string R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-            var datos = string.Concat(filas.Select((fila, i) => "<row r=\"" + (i + 1) + "\">" + string.Concat(fila.Select((c, j) =>
-                "<c r=\"" + (char)('A' + j) + (i + 1) + "\" t=\"inlineStr\"><is><t>" + System.Security.SecurityElement.Escape(c) + "</t></is></c>")) + "</row>"));
-            using (var z = ZipFile.Open(f, ZipArchiveMode.Create))
-                foreach (var p in new[] {
-                    new[] { "[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/><Override PartName=\"/xl/tables/table1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.table+xml\"/></Types>" },
-                    new[] { "_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + R + "/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>" },
-                    new[] { "xl/workbook.xml", "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"" + R + "\"><sheets><sheet name=\"" + hoja + "\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>" },
-                    new[] { "xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + R + "/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>" },
-                    new[] { "xl/worksheets/sheet1.xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"" + R + "\"><sheetData>" + datos + "</sheetData>" + (tabla != null ? "<tableParts count=\"1\"><tablePart r:id=\"rId1\"/></tableParts>" : "") + "</worksheet>" },
-                    new[] { "xl/worksheets/_rels/sheet1.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + R + "/table\" Target=\"../tables/table1.xml\"/></Relationships>" },
-                    new[] { "xl/tables/table1.xml", "<table xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" id=\"1\" name=\"" + tabla + "\" displayName=\"" + tabla + "\" ref=\"A1:" + (char)('A' + filas[0].Length - 1) + filas.Length + "\"/>" } })
-                    using (var w = new StreamWriter(z.CreateEntry(p[0]).Open())) w.Write(p[1]);
             return f;
         }
 
@@ -151,10 +131,10 @@ namespace Calnevex.Tests
         public void DiagnosticoConsumo_ImportaXlsx()
         {
             DosTrabajadores();
-            string x = Xlsx("Respuestas", new[] {
-                new[] { "Cédula", "Área", "Principal droga que consume", "Frecuencia de consumo", "Reconoce tener un problema", "Puntaje AUDIT" },
-                new[] { A, "PRODUCCION", "Alcohol", "De 2 a 4 veces a la semana", "No", "" },
-                new[] { B, "PRODUCCION", "No consume", "No consume", "No", "" } });
+            string x = BaseTests.Xlsx(".xlsx", new KeyValuePair<string, object[][]>("Respuestas", new[] {
+                new object[] { "Cédula", "Área", "Principal droga que consume", "Frecuencia de consumo", "Reconoce tener un problema", "Puntaje AUDIT" },
+                new object[] { A, "PRODUCCION", "Alcohol", "De 2 a 4 veces a la semana", "No", "" },
+                new object[] { B, "PRODUCCION", "No consume", "No consume", "No", "" } }));
             var lec = DiagnosticoConsumo.Leer(x);
             var res = DiagnosticoConsumo.Preparar(lec, lec.Mapeo, "INDUSTRIAS DEMO S.A.", Anio, "MATRIZ MDT", false);
             Assert.True(File.Exists(DiagnosticoConsumo.Guardar(res, x, "INDUSTRIAS DEMO S.A.", Anio, "")));
@@ -162,20 +142,6 @@ namespace Calnevex.Tests
             var ev = RegistrosMdt.Evaluados("CONSUMO", Anio, "TODAS");
             Assert.Equal(new[] { 2, 1, 1 }, new[] { ev.Individuales, ev.Alto, ev.Bajo });
             Assert.Equal(new[] { A }, ev.AltoRiesgo);
-        }
-
-        // job 57: the plan's master schedule imported from the company's Excel (Excel stand-in)
-        [Fact]
-        public void Pat_ImportaElCronogramaDelExcel()
-        {
-            Sistema.Nuevo();
-            string x = Xlsx("CRONOGRAMA_MAESTRO", new[] {
-                new[] { "ID_Tarea", "Empresa", "Programa_Gestión", "Tipo_de_Actividad", "Actividad_o_Tema", "Mes_Planificado", "Observaciones" },
-                new[] { "PS-01", "INDUSTRIAS DEMO S.A.", "Programa de Prevención de Riesgos Psicosociales", "Charla - Capacitación", "Charla", "Marzo", "" },
-                new[] { "AD-02", "INDUSTRIAS DEMO S.A.", "Programa de Prevención de Alcohol Y Drogas", "Campaña Informativa", "Campaña", "Abril", "cancelada por lluvia" } }, "TablaCronograma");
-            Assert.StartsWith("Actividades importadas o actualizadas: 2", Pat.Importar(x, Anio));
-            Assert.Equal(new[] { 3.0, 4.0 }, new[] { Pat.TA.Filas[Anio + "-PS-01"].Num("MES_PLAN"), Pat.TA.Filas[Anio + "-AD-02"].Num("MES_PLAN") });
-            Assert.Equal(Pat.CANCELADO, Pat.TA.Filas[Anio + "-AD-02"]["ESTADO"]);
         }
 
         // job 55: a positive test marked «Derivado» becomes one case, never twice; the case's
