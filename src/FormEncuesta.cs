@@ -49,7 +49,9 @@ namespace Calnevex
                 ? "El cuestionario es anónimo: no se guarda su nombre ni su cédula. Marque una opción en cada afirmación."
                 : "Sus respuestas son confidenciales: solo las ve el médico ocupacional. Responda todas las preguntas.", 14, 8, 1100, true);
             int x = 14;
-            if (!psi)
+            // The company is asked in the substance-use survey, and in the psychosocial one when
+            // no company was handed in.
+            if (!psi || this.empresa == null)
             {
                 Tema.Lbl(datos, "Empresa:", x, 48, 62);
                 cEmp = Tema.Combo(datos, x + 64, 46, 220, new object[] { "" }.Concat(Cat.Empresas.Select(e => Cat.G(e, 0)).Where(e => e != "")), true);
@@ -174,7 +176,7 @@ namespace Calnevex
                         // Options are 1 to 4 in the order of Psicosocial.Opciones.
                         resp[i + 1] = k + 1;
                     }
-                    Db.Guardar(Psicosocial.Nueva(anio, DateTime.Today, empresa, cArea.Text, cSexo.Text, cEdad.Text, resp, "MODO ENCUESTA", "", "", 0));
+                    Db.Guardar(Psicosocial.Nueva(anio, DateTime.Today, cEmp != null ? cEmp.Text : empresa, cArea.Text, cSexo.Text, cEdad.Text, resp, "MODO ENCUESTA", "", "", 0));
                 }
                 else
                 {

@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
@@ -134,7 +134,7 @@ public class FormEvento : Form {
                     // The report reads follow-ups, so it is synced first; the row passed is the
                     // one loaded at opening.
                     Db.Sincronizar("EventoSeguimientos");                   // con las citas y reposos recientes
-                    var p = Informes.Accidente(reg, Sesion.Usuario); Cursor = Cursors.Default; Process.Start(p);
+                    var p = Informes.Accidente(reg, Sesion.Usuario); Cursor = Cursors.Default; Ui.Abrir(p);
                 } catch (Exception x) { Cursor = Cursors.Default; Tema.Error(this, "No se pudo generar el informe: " + x.Message); } }; }
         var bC = Tema.Btn(this, "Cancelar", 714, 670, 110); bC.Height = 30;
         bG.Click += (s, e) => Guardar();
@@ -301,7 +301,7 @@ public class FormEvento : Form {
             // The PDF offer is made only for a new event, and a PDF failure is reported without
             // cancelling the save.
             if (reg == null && Tema.Pregunta(this, "Evento " + cl + " guardado.\n\n¿Generar ahora el informe en PDF para la firma del trabajador?"))
-                try { if (Sst.TE.Filas.TryGetValue(cl, out Registro q)) Process.Start(Informes.Accidente(q, Sesion.Usuario)); }
+                try { if (Sst.TE.Filas.TryGetValue(cl, out Registro q)) Ui.Abrir(Informes.Accidente(q, Sesion.Usuario)); }
                 catch (Exception x) { Tema.Error(this, "No se pudo generar el informe: " + x.Message); }
             // Cases are rebuilt after every save; a failure is ignored so the save still counts as
             // done.

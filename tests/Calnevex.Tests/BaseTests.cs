@@ -141,6 +141,23 @@ namespace Calnevex.Tests
             Assert.Empty(Db.T("Nomina").Filas);
         }
 
+        // job 65: the payroll template that the start-up guide names: each of its columns is
+        // recognised, and the template with one row filled in imports
+        [Fact]
+        public void ImportNomina_PlantillaDeLaGuia()
+        {
+            Sistema.Nuevo();
+            string plantilla = Path.Combine(Sistema.Raiz, "Plantillas", "Plantilla_Nomina.xlsx");
+            string[] cab = ImportNomina.Leer(plantilla, ImportNomina.Hojas(plantilla).Single()).Encabezados;
+            var mapa = ImportNomina.Proponer(cab);
+            Assert.Equal(cab.Length, mapa.Values.Count(i => i >= 0));
+            string f = Xlsx(".xlsx", Hoja("Nomina", cab, new object[] { "0912345678", "LOOR VERA", "JUAN CARLOS", "OPERADOR", "PRODUCCIÓN",
+                "INDUSTRIAS DEMO S.A.", "14/05/1990", "02/01/2024", "", "JLOOR@demo.example" }));
+            Assert.Equal(1, ImportNomina.Importar(ImportNomina.Leer(f, "Nomina"), mapa, "", false).Nuevos);
+            var n = Db.T("Nomina").Filas["0912345678"];
+            Assert.Equal(new[] { "VERA", "OPERADOR", "jloor@demo.example" }, new[] { n["APELLIDO_2"], n["PUESTO_TRABAJO"], n["CORREO"] });
+        }
+
         // job 70: catalogues and column lists imported from CALNEVEX.xlsm
         [Fact]
         public void CatImportar_CargaCatalogosYColumnas()

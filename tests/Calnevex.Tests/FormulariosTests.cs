@@ -83,6 +83,18 @@ namespace Calnevex.Tests
             Assert.False(EncuestasMdt.Pendiente("PSICOSOCIAL", p.Cedula));
             Assert.Equal("MEDIO", Psicosocial.Filas(anio, "TODAS").Single()["NIVEL"]);
             Assert.DoesNotContain(Psicosocial.T.Filas.Values, r => r.Raw.Any(c => c.Contains(p.Cedula)));
+
+            // Opened with the filter on TODAS (no company handed in): the kiosk asks for the
+            // company, and the anonymous answers count under it.
+            using (var f = new FormEncuesta("PSICOSOCIAL", null, null))
+            {
+                Ui.Seleccionar(Campo<ComboBox>(f, "cEmp"), p.Empresa);
+                Campo<ComboBox>(f, "cArea").Text = p.Area;
+                Campo<ComboBox>(f, "cSexo").SelectedIndex = 1; Campo<ComboBox>(f, "cEdad").SelectedIndex = 0;
+                foreach (var o in Campo<RadioButton[][]>(f, "opciones")) o[1].Checked = true;
+                Responder(() => Llamar(f, "Enviar"), "OK");
+            }
+            Assert.Equal(2, Psicosocial.Filas(anio, p.Empresa).Count());
         }
 
         // job 53, consumption: an identified diagnosis from the kiosk is enough for the notice to stop

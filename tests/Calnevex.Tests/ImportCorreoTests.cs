@@ -112,6 +112,12 @@ namespace Calnevex.Tests
             Assert.Contains("Destinatarios que tendría: tthh@demo.example", eml);
             Assert.Contains(ev.Clave + "_NotificacionDescanso.pdf", eml);
             Assert.Equal(1, Adjuntos(eml));
+
+            // The event window's "Informe en PDF" writes the same report and tells of no failure.
+            File.Delete(informe);
+            using (var f = new FormEvento(ev, null))
+                Sistema.Ventanas(() => { f.Show(); f.Controls.OfType<Button>().Single(b => b.Text == "Informe en PDF").PerformClick(); });
+            Assert.True(File.Exists(informe));
         }
 
         // job 37: a LISTAS_SST sheet with only its header is refused and nothing is stored
