@@ -95,10 +95,11 @@ namespace Calnevex
                 // Only the most recent dose per vaccine decides the due date; older doses with a
                 // next-dose date are ignored, so a stale date never warns once a newer dose
                 // exists.
-                foreach (IGrouping<string, Registro> g in mias.Where(d => Seg.HayFecha(d.Fecha("PROXIMA_DOSIS"))).GroupBy(d => d["VACUNA"]))
+                foreach (IGrouping<string, Registro> g in mias.GroupBy(d => d["VACUNA"]))
                 {
                     Registro ult = g.OrderByDescending(d => d.Fecha("FECHA")).First();
                     DateTime px = ult.Fecha("PROXIMA_DOSIS");
+                    if (!Seg.HayFecha(px)) continue;
                     // Warns from 15 days before the due date onward and keeps warning after it has
                     // passed, labelled as overdue.
                     if (px.Date > hoy.AddDays(15)) continue;
