@@ -573,9 +573,9 @@ namespace Calnevex
                 if (r != null) f.Bloquear("CLAVE");
                 f.Validar = delegate(Dictionary<string, object> v)
                 {
-                    string id = Convert.ToString(v["CLAVE"]).Trim().ToUpperInvariant();
+                    string id = Convert.ToString(v["CLAVE"]).Trim().ToUpperInvariant().Replace(' ', '-');
                     // Duplicate codes are checked only for new storerooms, on the trimmed
-                    // upper-case text.
+                    // upper-case text with spaces replaced by hyphens.
                     return r == null && Farmacia.Bodega(id) != null ? "Ya existe una bodega con ese código." : null;
                 };
                 if (f.ShowDialog(this) != DialogResult.OK) return;
