@@ -126,10 +126,13 @@ namespace Calnevex
                     // days ago are skipped. A missing date (MinValue) does not count as old, so
                     // those cases are still rebuilt.
                     if (Seg.HayFecha(refFecha) && refFecha < DateTime.Today.AddDays(-90)) continue;
-                    // DesdeConsulta re-checks both flags and reuses existing rows through Copia,
-                    // so an existing case is updated rather than duplicated. n counts
+                    // DesdeConsulta receives a copy whose flag is cleared for any case already
+                    // present, so existing cases are left untouched. n counts
                     // consultations processed, not cases created.
-                    DesdeConsulta(h, DateTime.MinValue, DateTime.MinValue); n++;
+                    Registro hc = h.Copia();
+                    if (!esRep) hc.Set("¿REPOSO?", "NO");
+                    if (!esRes) hc.Set("¿REUBICACIÓN / INDICACIÓN?", "NO");
+                    DesdeConsulta(hc, DateTime.MinValue, DateTime.MinValue); n++;
                 }
             }
             // Only the latest ficha per cédula (by motivo_fecha_atencion) is considered, and blank
