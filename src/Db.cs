@@ -528,7 +528,15 @@ namespace Calnevex
                 object o = cmd.ExecuteScalar();
                 // A missing key and a NULL value both come back as an empty string, so callers
                 // cannot tell them apart.
-                return o == null || o is DBNull ? "" : o.ToString();
+                string v = o == null || o is DBNull ? "" : o.ToString();
+                if (v == "@CATALOGO")
+                    using (var cmd2 = new OleDbCommand("SELECT DATOS FROM Catalogo WHERE CATALOGO=? ORDER BY FILA", cn))
+                    {
+                        cmd2.Parameters.Add("@n", OleDbType.VarWChar).Value = "CFG_" + clave;
+                        object d = cmd2.ExecuteScalar();
+                        return d == null || d is DBNull ? "" : d.ToString();
+                    }
+                return v;
             }
         }
         public static string LeerConfig(string clave) { using (var cn = Abrir()) return LeerConfig(cn, clave); }
@@ -615,17 +623,26 @@ namespace Calnevex
         }
 
         static readonly Random azar = new Random();
+        static string segundoClaves;
+        static readonly HashSet<string> clavesEmitidas = new HashSet<string>();
 
         public static string NuevaClave(string prefijo)
         {
             int n;
             // Random is not thread-safe, so the lock keeps concurrent callers from corrupting its
             // state.
-            lock (azar) n = azar.Next(0, 1000);
             // The key combines the prefix, the local time to the second and a random 000 to 999
-            // suffix, for example "OS" + "240105-143012-047". Two keys created in the same second
-            // can still collide with a chance of 1 in 1000.
-            return prefijo + DateTime.Now.ToString("yyMMdd-HHmmss") + "-" + n.ToString("000");
+            // suffix, for example "OS" + "240105-143012-047". Keys already issued by this process
+            // in the same second are not repeated; keys from another PC can still collide.
+            lock (azar)
+                while (true)
+                {
+                    string s = DateTime.Now.ToString("yyMMdd-HHmmss");
+                    if (s != segundoClaves) { segundoClaves = s; clavesEmitidas.Clear(); }
+                    n = azar.Next(0, 1000);
+                    string k = prefijo + s + "-" + n.ToString("000");
+                    if (clavesEmitidas.Add(k)) return k;
+                }
         }
     }
 }
