@@ -225,7 +225,11 @@ namespace Calnevex
             // An empty cédula or a missing folder yields an empty list rather than an exception.
             if (ced == "" || !Directory.Exists(Cfg.CarpetaDocs)) return r;
             foreach (string f in Directory.EnumerateFiles(Cfg.CarpetaDocs, ced + "*.pdf", SearchOption.AllDirectories))
+            {
+                string n = Path.GetFileNameWithoutExtension(f);
+                if (n.Length > ced.Length && char.IsLetterOrDigit(n[ced.Length])) continue;
                 try{ r.Add(new FileInfo(f)); }catch{}
+            }
             return r.OrderByDescending(f => f.LastWriteTime).ToList();
         }
 
@@ -409,7 +413,8 @@ namespace Calnevex
             Db.Guardar(a, false);
 
             // El certificado deja de ser válido: el QR lo responde.
-            try{ int v = Verificacion.AnularDe(h.Clave, motivo); if (v > 0) hechos.Add(v + " documento(s) con QR marcados como anulados"); }catch{}
+            try{ int v = Verificacion.AnularDe(h.Clave, motivo); if (v > 0) hechos.Add(v + " documento(s) con QR marcados como anulados"); }
+            catch (Exception ex){ throw new Exception("No se pudieron marcar como anulados los documentos con QR; la consulta no se anuló: " + ex.Message, ex); }
 
             // Status is set only after the audit row and the QR marking, so the consultation is
             // never shown voided without its trace.
