@@ -227,11 +227,18 @@ namespace Calnevex
                     Cursor = Cursors.WaitCursor;
                     Registro rec = Farmacia.CrearReceta(pac, null, Items, BodegaElegida, Sesion.Usuario,
                         cie, dx, Observaciones);
-                    string pdf = Farmacia.RecetaPdf(rec);
                     Cursor = Cursors.Default;
+                    string pdf = null;
+                    // The prescription is already saved at this point, so a failure building the
+                    // PDF is reported without treating the dispatch as failed.
+                    try { pdf = Farmacia.RecetaPdf(rec); }
+                    catch (Exception exPdf)
+                    {
+                        Tema.Error(this, "La receta se despachó, pero no se pudo generar el PDF: " + exPdf.Message);
+                    }
                     // Failing to open the PDF is ignored because the prescription is already
                     // saved. Reporting it as a dispatch error would suggest it could be retried.
-                    try { Process.Start(pdf); } catch { }
+                    try { if (pdf != null) Process.Start(pdf); } catch { }
                 }
                 catch (Exception ex)
                 {
@@ -385,13 +392,15 @@ namespace Calnevex
                 // The product table is synced before writing, so each receipt line is recorded
                 // against current product data.
                 Db.Sincronizar(new[] { "FarProductos" });
-                // Rows saved before a failure stay saved and are still in the pending list, so
-                // pressing the button again calls Ingreso for them a second time. Guardados keeps
-                // counting across attempts, so the totals shown are cumulative.
-                foreach (string[] l in pendientes)
+                // Each row is removed from the pending list once saved, so pressing the button
+                // again after a failure only saves the remaining rows. Guardados keeps counting
+                // across attempts, so the totals shown are cumulative.
+                while (pendientes.Count > 0)
                 {
+                    string[] l = pendientes[0];
                     Farmacia.Ingreso(Bod(), l[0], l[1], DateTime.Parse(l[2]), Farmacia.Num(l[3]), Farmacia.Num(l[4]),
                         tDoc.Text.Trim(), tProv.Text.Trim(), tObs.Text.Trim());
+                    pendientes.RemoveAt(0);
                     Guardados++;
                 }
                 Cursor = Cursors.Default;
@@ -402,6 +411,7 @@ namespace Calnevex
             catch (Exception ex)
             {
                 Cursor = Cursors.Default;
+                Pintar();
                 Tema.Error(this, "Se registraron " + Guardados + " renglones; error en el siguiente: " + ex.Message);
             }
         }
