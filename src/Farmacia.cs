@@ -77,12 +77,23 @@ namespace Calnevex
         }
 
         private static readonly Random rnd = new Random();
+        private static string ultimoSegundo = "";
+        private static readonly HashSet<int> sufijosUsados = new HashSet<int>();
         public static string NuevaClave(string prefijo)
         {
-            // Second-level precision plus a random 0–9999 suffix: two keys created in the same
-            // second collide only if the random number repeats. The lock exists because Random is
-            // not thread-safe.
-            lock (rnd) { return prefijo + DateTime.Now.ToString("yyyyMMddHHmmss") + "-" + rnd.Next(0, 10000).ToString("0000"); }
+            // Second-level precision plus a random 0–9999 suffix: within one second this process
+            // skips suffixes it has already issued, so its keys do not repeat. The lock exists
+            // because Random is not thread-safe.
+            lock (rnd)
+            {
+                while (true)
+                {
+                    string seg = DateTime.Now.ToString("yyyyMMddHHmmss");
+                    if (seg != ultimoSegundo) { ultimoSegundo = seg; sufijosUsados.Clear(); }
+                    int suf = rnd.Next(0, 10000);
+                    if (sufijosUsados.Add(suf)) return prefijo + seg + "-" + suf.ToString("0000");
+                }
+            }
         }
 
         public static bool Si(string v) { return Txt.Norm(v).StartsWith("S"); }
