@@ -160,15 +160,18 @@ namespace Calnevex
                 var f = g.CurrentRow;
                 if (f != null && !f.IsNewRow) f.Cells[3].Value = txtPlaTexto.Text;
             };
-            // ID automático: las filas con nombre y sin ID se numeran por su posición al guardar.
+            // ID automático: las filas con nombre y sin ID reciben el siguiente número libre al guardar.
             btn.Click += delegate
             {
-                // A row that has a name but no ID gets its 1-based grid position as its ID. For
-                // example, the third row gets "3". Rows that already have an ID keep it.
+                // A row that has a name but no ID gets the next number after the highest numeric
+                // ID in the grid. Rows that already have an ID keep it.
+                int max = 0, num;
+                foreach (DataGridViewRow fr in g.Rows)
+                    if (!fr.IsNewRow && int.TryParse(Convert.ToString(fr.Cells[0].Value).Trim(), out num) && num > max) max = num;
                 for (int i = 0; i < g.Rows.Count; i++)
                     if (!g.Rows[i].IsNewRow && Convert.ToString(g.Rows[i].Cells[0].Value).Trim() == ""
                         && Convert.ToString(g.Rows[i].Cells[1].Value).Trim() != "")
-                        g.Rows[i].Cells[0].Value = (i + 1).ToString();
+                        g.Rows[i].Cells[0].Value = (++max).ToString();
                 // The grid holds ID, Name, Doctor and a hidden Text column, but the catalog stores
                 // ID, Name, Text, Doctor. This order swaps columns 2 and 3 back on save. It must
                 // stay the mirror of the load in CargarTodo, which puts f[3] into the Doctor
