@@ -51,9 +51,9 @@ namespace Calnevex
         void Cargar()
         {
             // The list is cleared before loading, so if loading throws, the grid is rebuilt from
-            // whatever rows were gathered before the error and the error text is then replaced by
+            // whatever rows were gathered before the error and the error text is shown instead of
             // the count message.
-            filas.Clear(); var f = dFecha.Value.Date;
+            filas.Clear(); var f = dFecha.Value.Date; string err = null;
             try
             {
                 if (rbIng.Checked)
@@ -94,7 +94,7 @@ namespace Calnevex
                         filas.Add(new Fila { Cedula = Txt.Cedula(r["CÉDULA"]), Nombre = r["COLABORADOR"], Puesto = r["PUESTO_APLICA"], Empresa = "ASPIRANTE", Aptitud = "NO APTO", Obs = (r["MOTIVO_RECHAZO"] + " " + r["OBSERVACIONES"]).Trim(), Pdf = "" });
                 }
             }
-            catch (Exception e) { lblEst.Text = "Error al cargar: " + e.Message; }
+            catch (Exception e) { err = "Error al cargar: " + e.Message; }
             lv.Items.Clear();
             foreach (var x in filas) lv.Items.Add(new ListViewItem(new[] { x.Cedula, x.Nombre, x.Puesto, x.Empresa, x.Aptitud, x.Pdf != "" ? "Sí" : "No" }) { Checked = true, Tag = x });
             // Applicants never have certificates, so the PDF option only applies to intake exams.
@@ -104,7 +104,7 @@ namespace Calnevex
             var emp = filas.Select(x => x.Empresa).Where(x => x != "" && x != "ASPIRANTE").Distinct().ToList();
             tPara.Text = emp.Count == 0 ? Cat.CorreosPorRol("", "*TALENTO HUMANO*") : Cat.Unir(emp.Select(e => Cat.CorreosPorRol(e, "*TALENTO HUMANO*", "*TRABAJADOR*SOCIAL*")).ToArray());
             tCC.Text = Cat.CorreosPorRol("", "*DISPENSARIO*");
-            lblEst.Text = filas.Count == 0 ? "No hay registros para el " + f.ToString("dd/MM/yyyy") + "." : filas.Count + " registro(s). Marque los que desea enviar.";
+            lblEst.Text = err ?? (filas.Count == 0 ? "No hay registros para el " + f.ToString("dd/MM/yyyy") + "." : filas.Count + " registro(s). Marque los que desea enviar.");
         }
 
         void Enviar()
