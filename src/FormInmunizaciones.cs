@@ -279,17 +279,26 @@ namespace Calnevex
                 // table contents rather than what was loaded when the screen opened.
                 Inmunizaciones.Sincronizar();
                 var it = cCamp.SelectedItem as Item;
+                Registro previo = null;
                 if (r != null)
                 {
                     // Edit is done as delete-then-register: the stored copy of the row (after
                     // Sincronizar) is removed, falling back to the in-memory record when it is no
                     // longer in the table.
-                    Registro actual; Registro previo = Inmunizaciones.TD.Filas.TryGetValue(r.Clave, out actual) ? actual : r;
+                    Registro actual; previo = Inmunizaciones.TD.Filas.TryGetValue(r.Clave, out actual) ? actual : r;
                     Db.Guardar(previo.Copia(), true);
                 }
-                Inmunizaciones.Registrar(tC.Text, cVac.Text.Trim().ToUpperInvariant(), cDos.Text.Trim().ToUpperInvariant(),
-                    dF.Value.Date, tLote.Text.Trim(), it != null ? it.R.Clave : "",
-                    dP.Checked ? dP.Value.Date : DateTime.MinValue, tObs.Text.Trim());
+                try
+                {
+                    Inmunizaciones.Registrar(tC.Text, cVac.Text.Trim().ToUpperInvariant(), cDos.Text.Trim().ToUpperInvariant(),
+                        dF.Value.Date, tLote.Text.Trim(), it != null ? it.R.Clave : "",
+                        dP.Checked ? dP.Value.Date : DateTime.MinValue, tObs.Text.Trim());
+                }
+                catch
+                {
+                    if (previo != null) Db.Guardar(previo.Copia(), false);
+                    throw;
+                }
                 DialogResult = DialogResult.OK;
                 Close();
             }
