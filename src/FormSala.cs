@@ -289,6 +289,7 @@ namespace Calnevex
             // visible. The timer starts afterwards, so the first automatic refresh comes 20
             // seconds later.
             Shown += (s, e) => { Refrescar(true); timer.Start(); Actualizaciones.AlMostrarSala(this); };
+            FormClosed += (s, e) => { timer.Stop(); timer.Dispose(); };
         }
 
         /// <summary>nomina=false: solo lo que cambia seguido (turnos y agenda), sin bajar la nómina a cada rato.
