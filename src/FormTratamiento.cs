@@ -37,7 +37,7 @@ namespace Calnevex
             var bCancelar = Tema.Btn(this, "Cancelar", 410, 470, 110, null, 34);
             bCancelar.Click += (s, e) => Close();
             bGuardar.Click += (s, e) => Guardar();
-            bBuscar.Click += (s, e) => { using (var f = new FormBuscar("")) if (f.ShowDialog(this) == DialogResult.OK) tC.Text = f.CedulaElegida; };
+            bBuscar.Click += (s, e) => { if (tC.ReadOnly) return; using (var f = new FormBuscar("")) if (f.ShowDialog(this) == DialogResult.OK) tC.Text = f.CedulaElegida; };
             // The name label is refreshed on every keystroke and stays blank until the text
             // matches a worker.
             tC.TextChanged += (s, e) => { var p = Srv.Paciente(tC.Text); lN.Text = p != null ? p.Nombre : ""; };
