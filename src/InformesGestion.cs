@@ -157,10 +157,10 @@ namespace Calnevex
                 DateTime ini = x.Fecha("INICIO REPOSO"), fin = x.Fecha("FIN REPOSO");
                 // Skips a consultation reposo that cannot overlap the period before the cheaper
                 // company and payroll lookups. With a start date, it needs start <= h and end >=
-                // d, and when the end is missing the start stands in for it. Without a start date,
-                // the visit date must fall inside the period. Agregar still recomputes the exact
-                // days.
-                if (Seg.HayFecha(ini) ? (ini.Date > h.Date || (Seg.HayFecha(fin) ? fin : ini).Date < d.Date) : !En(x.Fecha("FECHA"), d, h)) continue;
+                // d, and when the end is missing the computed end of the reposo stands in for it.
+                // Without a start date, the visit date must fall inside the period. Agregar still
+                // recomputes the exact days.
+                if (Seg.HayFecha(ini) ? (ini.Date > h.Date || (Seg.HayFecha(fin) ? fin : Sst.FinReposo(ini, x.Num("DÍAS REPOSO"))).Date < d.Date) : !En(x.Fecha("FECHA"), d, h)) continue;
                 if (!DeEmpresa(x["CÉDULA"], "", empresa)) continue;
                 Registro n = Nom(x["CÉDULA"]);
                 Agregar(l, new Rep
