@@ -12,6 +12,7 @@ namespace Calnevex
     public class FormDosisLote : Form
     {
         TextBox tLista, tLote; ComboBox cCamp, cVac, cDos; DateTimePicker dF; Label lRes;
+        bool guardado;
 
         public FormDosisLote(Registro campana, int anio, string empresa)
         {
@@ -41,6 +42,7 @@ namespace Calnevex
             var bOk = Tema.Btn(this, "Registrar", 570, 510, 110, Tema.Verde);
             Tema.Btn(this, "Cerrar", 450, 510, 110).Click += (s, e) => Close();
             bOk.Click += (s, e) => Registrar();
+            FormClosing += (s, e) => { if (guardado) DialogResult = DialogResult.OK; };
             cCamp.SelectedIndexChanged += (s, e) => {
                 // Picking a campaign overwrites the vaccine and dose with the campaign's own
                 // values; going back to "(sin campaña)" leaves whatever was last shown.
@@ -90,8 +92,8 @@ namespace Calnevex
                 lRes.Text = r.Encontradas.Count + " dosis registradas." +
                     (r.NoEncontradas.Count > 0 ? " No se reconocieron " + r.NoEncontradas.Count + ": " + string.Join(", ", r.NoEncontradas.Take(8)) : "");
                 // The dialog stays open after a successful batch so the result text can be read.
-                // Setting DialogResult tells the caller that something was saved.
-                DialogResult = DialogResult.OK;
+                // The flag makes the dialog return OK on close, telling the caller that something was saved.
+                guardado = true;
             }
             catch (Exception ex) { Cursor = Cursors.Default; Tema.Error(this, "No se pudo registrar: " + ex.Message); }
         }
