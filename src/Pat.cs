@@ -727,7 +727,7 @@ namespace Calnevex
             if (!string.IsNullOrEmpty(enlace) && indice.TryGetValue(Path.GetFileName(enlace), out h)) return h[0];
             // The underscore after the code keeps "PS-1" from matching files of "PS-10". The
             // result is null when nothing matches.
-            string k = indice.Where(kv => kv.Key.StartsWith(id + "_", StringComparison.OrdinalIgnoreCase))
+            string k = id == null ? null : indice.Where(kv => kv.Key.StartsWith(id + "_", StringComparison.OrdinalIgnoreCase))
                              .Select(kv => kv.Value[0]).FirstOrDefault();
             return k;
         }
@@ -864,7 +864,7 @@ namespace Calnevex
                     // An activity that already has evidence of this type is skipped, so running
                     // the import again does not copy the files a second time.
                     if (EvidenciasDe(a.Clave).Any(e => e["TIPO"] == tipo)) continue;    // no duplicar al reimportar
-                    string real = Localizar(enlace, a["ID_TAREA"]);
+                    string real = Localizar(enlace, tipo == "VERIFICABLE" ? a["ID_TAREA"] : null);
                     if (real == null)
                     {
                         // A null result with an empty link is not counted as missing, because
