@@ -244,9 +244,9 @@ namespace Calnevex
             poneAyuda();
 
             bOk.Click += delegate {
-                // When the box lookup found nobody, an existing row still passes if its own cédula
-                // is on the payroll.
-                if (pac == null) { if (f == null || Srv.Paciente(f.Cedula) == null) { Tema.Error(this, "Ingrese una cédula de la nómina."); return; } }
+                // When the box lookup found nobody, an existing row still passes if the box still
+                // holds its own cédula and that cédula is on the payroll.
+                if (pac == null) { if (f == null || tC.Text.Trim() != (f.Cedula ?? "").Trim() || Srv.Paciente(f.Cedula) == null) { Tema.Error(this, "Ingrese una cédula de la nómina."); return; } }
                 if (cC.SelectedItem == null) { Tema.Error(this, "Elija la condición."); return; }
                 try
                 {
