@@ -429,9 +429,11 @@ namespace Calnevex
                     else
                     {
                         string res = Txt.Norm(Cel(f, 5));
-                        // Anything that doesn't start with POSIT or DENEG is imported as NEGATIVO,
-                        // including blanks and "no válida".
-                        r.Set("RESULTADO", res.StartsWith("POSIT") ? "POSITIVO" : (res.StartsWith("DENEG") || Txt.Norm(Cel(f, 7)).Contains("DENEG") ? "DENEGADA" : "NEGATIVO"));
+                        // An invalid, adulterated or insufficient sample is imported as NO VÁLIDA.
+                        // Anything else that doesn't start with POSIT or DENEG is imported as
+                        // NEGATIVO, including blanks.
+                        r.Set("RESULTADO", res.StartsWith("POSIT") ? "POSITIVO" : (res.StartsWith("DENEG") || Txt.Norm(Cel(f, 7)).Contains("DENEG") ? "DENEGADA"
+                            : (res.StartsWith("NO VALID") || res.StartsWith("INVALID") || res.Contains("ADULTER") || res.Contains("INSUFIC") ? ResultadosDroga[3] : "NEGATIVO")));
                         r.Set("OBSERVACIONES", Cel(f, 7));
                         r.Set("DERIVADO", Farmacia.Si(Cel(f, 8)) ? "SI" : "");
                         r.Set("REINSERTADO", Farmacia.Si(Cel(f, 9)) ? "SI" : "");
@@ -439,9 +441,9 @@ namespace Calnevex
                         // texto de la observación.
                         string obs = Txt.Norm(Cel(f, 7));
                         // The match uses the first word of each catalogue entry, such as THC or
-                        // COC, as plain contained text. "OTRA" also matches any observation that
+                        // COC, as a whole word. "OTRA" also matches any observation that
                         // contains that word.
-                        var hallazgos = Sustancias.Where(s => obs.Contains(Txt.Norm(s.Split(' ')[0]))).ToList();
+                        var hallazgos = Sustancias.Where(s => Regex.IsMatch(obs, @"\b" + Regex.Escape(Txt.Norm(s.Split(' ')[0])) + @"\b")).ToList();
                         if (hallazgos.Count > 0) r.Set("SUSTANCIAS", string.Join(", ", hallazgos));
                     }
                     r.Set("ORIGEN", "IMPORTADO EXCEL");
