@@ -180,8 +180,9 @@ namespace Calnevex
             else
                 nota = yaEsta ? "Enlazado. Esos días ya estaban registrados en el evento: no se sumaron otra vez." : "Enlazado sin sumar días al evento.";
 
-            // An existing link row is copied and overwritten, so relinking replaces its follow-up
-            // key.
+            // An existing link row is copied and overwritten; relinking keeps its follow-up key
+            // when no new follow-up was made.
+            if (seg == "" && prev != null) seg = prev["SEGUIMIENTO"];
             Registro n = prev != null ? prev.Copia() : T.Nuevo(rep.Clave);
             n.Set("TIPO_ORIGEN", rep.Tipo);
             n.Set("ID_EVENTO", ev.Clave);
