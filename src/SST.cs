@@ -108,9 +108,10 @@ namespace Calnevex
             for (var d = ini.Date; d <= fin.Date; d = d.AddDays(1))
                 if (d.DayOfWeek != DayOfWeek.Saturday && d.DayOfWeek != DayOfWeek.Sunday && !fer.Contains(d)) h++;
             // A fractional day count replaces the last whole working day with the fraction: 3
-            // working days for dias = 2.5 give 3 - 1 + 0.5 = 2.5. Max(0, ...) covers a range with
+            // working days for dias = 2.5 give 3 - 1 + 0.5 = 2.5; a range that FinReposo cut to the
+            // whole days gets the fraction added instead. Max(0, ...) covers a range with
             // no working days at all.
-            if (dias - Math.Floor(dias) > 0) h = h - 1 + (dias - Math.Floor(dias));
+            if (dias - Math.Floor(dias) > 0) h = ((fin.Date - ini.Date).TotalDays + 1 < Math.Ceiling(dias) ? h : h - 1) + (dias - Math.Floor(dias));
             return Math.Max(0, h);
         }
 
@@ -225,7 +226,7 @@ namespace Calnevex
                 habiles = cub.Count(x => x.DayOfWeek != DayOfWeek.Saturday && x.DayOfWeek != DayOfWeek.Sunday && !fer.Contains(x));
                 // Same fractional rule as DiasHabiles, using the event's total days: covered days
                 // that overlap between follow-ups count once because the set removes duplicates.
-                if (d - Math.Floor(d) > 0) habiles = Math.Max(0, habiles - 1 + (d - Math.Floor(d)));
+                if (d - Math.Floor(d) > 0) habiles = Math.Max(0, (cub.Count < Math.Ceiling(d) ? habiles : habiles - 1) + (d - Math.Floor(d)));
             }
             else if (Seg.HayFecha(ini) && Seg.HayFecha(fin) && Si(r["Genera Ausentismo"]))
                 habiles = DiasHabiles(ini, fin, d - Math.Floor(d) > 0 ? d : (fin - ini).TotalDays + 1);
