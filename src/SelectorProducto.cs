@@ -47,6 +47,7 @@ namespace Calnevex
             lista.BringToFront();
             lista.Click += delegate { Elegir(); };
             lista.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) Elegir(); };
+            lista.Leave += delegate { if (!Buscar.Focused) lista.Visible = false; };
             // Leaving the box hides the list unless focus moved into the list itself, so moving
             // down with the arrow key does not close it.
             Buscar.Leave += delegate { if (!lista.Focused) lista.Visible = false; };
