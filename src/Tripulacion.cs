@@ -320,9 +320,9 @@ namespace Calnevex {
         // embarque activo: certificado de embarque ligado al embarque actual
         DateTime desAnt = l.Where(r => r["MOVIMIENTO"] == DESEMBARQUE && CuentaParaEstado(r) && FechaMov(r) < f.Desde)
           .Select(FechaMov).DefaultIfEmpty(f.Desde.AddDays(-diasCert)).Max();
-        // The upper bound is Desde.Date plus one day, so any time on the day after boarding
+        // The upper bound is the end of the day after boarding, so any time on that day
         // qualifies; a later certificate is treated as belonging to a different voyage.
-        Registro e = embs.LastOrDefault(r => FechaMov(r) <= f.Desde.Date.AddDays(1) && FechaMov(r) >= desAnt);
+        Registro e = embs.LastOrDefault(r => FechaMov(r) < f.Desde.Date.AddDays(2) && FechaMov(r) >= desAnt);
         if (e == null) falta.Add(EMBARQUE + " (embarcó sin certificado)");
         else if (NoApto(e)) falta.Add(EMBARQUE + " (último NO APTO)");
       } else if (f.Estado == DESEMBARCADO) {
