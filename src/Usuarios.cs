@@ -18,14 +18,20 @@ public static class Usuarios
     public static List<string> Admins()
     {
         // A read failure is treated like an unset key, giving an empty admin list.
-        string s = ""; try { s = Db.LeerConfig("ADMIN"); } catch { }
+        try { return LeerAdmins(); } catch { return new List<string>(); }
+    }
+
+    static List<string> LeerAdmins()
+    {
+        string s = Db.LeerConfig("ADMIN");
         return s.Split(new char[] { ',', ';' }).Select(x => x.Trim().ToUpperInvariant()).Where(x => x != "").ToList();
     }
 
     public static bool EsAdmin(Persona p)
     {
         if (p == null) return false;
-        var admins = Admins();
+        List<string> admins;
+        try { admins = LeerAdmins(); } catch { return false; }
         // While no administrator is configured, every doctor counts as one.
         if (admins.Count == 0) return p.EsMedico;   // instalación sin configurar
         // A user matches by initials or by normalized full name, so either form may be stored in
