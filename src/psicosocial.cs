@@ -295,8 +295,8 @@ namespace Calnevex {
                             foreach (var f in filas.Skip(i + 1)) {
                                 if (f.Length <= Math.Max(ic, ie)) continue;
                                 // Only rows whose status reads as completed, answered, done or
-                                // ending in "SI" count as participation.
-                                if (!Regex.IsMatch(N(f[ie]), "COMPLET|RESPOND|SI$|REALIZAD")) continue;
+                                // ending in "SI", without "NO" or "INCOMPLET", count as participation.
+                                if (!Regex.IsMatch(N(f[ie]), "COMPLET|RESPOND|SI$|REALIZAD") || Regex.IsMatch(N(f[ie]), @"\bNO\b|INCOMPLET")) continue;
                                 string p = Txt.Cedula((f[ic] ?? "").Trim());
                                 if (p != "") imp.Cedulas.Add(p);
                             }
