@@ -195,6 +195,12 @@ namespace Calnevex.Tests
             Assert.False(Bajas.P12Revocado("CR"));
             Assert.False(Usuarios.TienePin("CR"));
             Assert.Contains("REACTIVACIÓN de RÍOS RUIZ CARLOS (CR). Motivo: Regresó", Bajas.Historial());
+
+            // a second leave makes the log longer than a setting's 255 characters; it reads back whole
+            Bajas.DarDeBaja(Cat.PorIniciales("CR"), "Licencia sin sueldo");
+            Bajas.Reactivar(Cat.PorIniciales("CR"), "Fin de la licencia");
+            Assert.Contains("Motivo: Regresó", Bajas.Historial());
+            Assert.EndsWith("Motivo: Fin de la licencia", Bajas.Historial());
         }
 
         // nobody deactivates himself, and the last administrator can be neither deactivated nor

@@ -144,21 +144,24 @@ namespace Calnevex.Tests
                 H("TEST DROGAS", new object[] { "REGISTRO DE PRUEBAS 2026" }, new object[0],
                     new object[] { "CEDULA", "COLABORADOR", "PUESTO", "AREA", "EMPRESA", "RESULTADO", "FECHA", "OBSERVACIONES", "DERIVADO", "REINSERTADO" },
                     new object[] { 912345678d, "LOOR VERA PEDRO JOSÉ", null, null, null, "POSITIVO", 46300d, "THC positivo", "SI" },
-                    new object[] { null, "CEDEÑO RUIZ JUAN CARLOS", null, null, null, "NEGATIVO", "02/12/2026" }),
+                    new object[] { null, "CEDEÑO RUIZ JUAN CARLOS", null, null, null, "NEGATIVO", "02/12/2026" },
+                    new object[] { "0912345678", "LOOR VERA PEDRO JOSÉ", null, null, null, "Muestra insuficiente", "03/12/2026", "Tomada a bordo del barco" }),
                 H("TEST DE ALCOHOL",
                     new object[] { "CEDULA", "COLABORADOR", "PUESTO", "AREA", "EMPRESA", "RESULTADO", "FECHA", "DERIVADO", "REINSERTADO", "OBSERVACIONES" },
                     new object[] { "1712345678", "CEDEÑO RUIZ JUAN CARLOS", null, null, null, "0,25 mg/L", 46301d, "SI" }));
 
             string r = Pruebas.Importar(f);
 
-            Assert.StartsWith("Filas leídas: 3\nImportadas: 3\n", r);
+            Assert.StartsWith("Filas leídas: 4\nImportadas: 4\n", r);
             var t = Db.T("PruebasDeteccion").Filas;
             Assert.Equal("POSITIVO", t["PDT-IMP-D-0912345678-" + DateTime.FromOADate(46300).ToString("yyyyMMdd")]["RESULTADO"]);
             Assert.Equal("SI", t["PDT-IMP-D-0912345678-" + DateTime.FromOADate(46300).ToString("yyyyMMdd")]["DERIVADO"]);
             Assert.Equal("NEGATIVO", t["PDT-IMP-D-1712345678-20261202"]["RESULTADO"]);
+            var nv = t["PDT-IMP-D-0912345678-20261203"];
+            Assert.Equal(new[] { Pruebas.ResultadosDroga[3], "" }, new[] { nv["RESULTADO"], nv["SUSTANCIAS"] });
             var a = t["PDT-IMP-A-1712345678-" + DateTime.FromOADate(46301).ToString("yyyyMMdd")];
             Assert.Equal(new object[] { "POSITIVO", 0.25 }, new object[] { a["RESULTADO"], a.Num("VALOR") });
-            Assert.StartsWith("Filas leídas: 3\nImportadas: 0\nYa estaban (no se duplicaron): 3", Pruebas.Importar(f));
+            Assert.StartsWith("Filas leídas: 4\nImportadas: 0\nYa estaban (no se duplicaron): 4", Pruebas.Importar(f));
         }
 
         // job 60: the fleet's Excel list (sheet found by its cédula column, ship names matched to the
@@ -309,6 +312,9 @@ namespace Calnevex.Tests
             var pa = Sistema.Trabajador("0967812345", "Vera Paz", "Marco");
             string informe;
             Accidente(pa, ap, out informe);
+            // a document of another worker whose ID begins with this one's is not his
+            string otro = Path.Combine(Cfg.CarpetaDocs, "Consultas", pa.Cedula + "9_CertificadoReposo.pdf");
+            Directory.CreateDirectory(Path.GetDirectoryName(otro)); File.WriteAllText(otro, "%PDF-1.4");
             var docs = Expediente.Documentos(pa.Cedula);
             FirmaElectronica.P12Prueba = P12("PEREZ PRUEBA ANA MARIA", "clave123");
             FirmaElectronica.ClavePrueba = "clave123";

@@ -90,6 +90,15 @@ namespace Calnevex.Tests
 
             foreach (var ced in r.Encontradas) Inmunizaciones.Registrar(ced, "INFLUENZA", "ANUAL", DateTime.Today, "L1", "", DateTime.MinValue, "Registro en lote");
             Assert.Equal(2, Inmunizaciones.DosisDe(Anio, "TODAS").Count());
+            // a batch saved within one second never gives two records the same key
+            Assert.Equal(500, Enumerable.Range(0, 500).Select(i => Farmacia.NuevaClave("VAC-")).Distinct().Count());
+            Assert.Equal(200, Enumerable.Range(0, 200).Select(i => Db.NuevaClave("NA-")).Distinct().Count());
+
+            // a booster without a next date after an overdue dose settles the consultation's warning
+            Inmunizaciones.Registrar(A, "HEPATITIS B", "1RA DOSIS", DateTime.Today.AddDays(-60), "L2", "", DateTime.Today.AddDays(-10), "");
+            Assert.Contains(Inmunizaciones.Avisos(A), x => x.StartsWith("PRÓXIMA DOSIS de HEPATITIS B: vencida"));
+            Inmunizaciones.Registrar(A, "HEPATITIS B", "REFUERZO", DateTime.Today, "L3", "", DateTime.MinValue, "");
+            Assert.Empty(Inmunizaciones.Avisos(A));
         }
 
         // job 54: a results file in CSV (Spanish Excel: ';', quotes) and the level from the score

@@ -314,6 +314,8 @@ namespace Calnevex.Tests
             var lunes = new DateTime(2027, 6, 14);
             var viernes = new DateTime(2027, 6, 18);
             Assert.Equal(5, Sst.DiasHabiles(lunes, viernes, 5));
+            // two and a half days end on the second day (FinReposo) and still count 2.5
+            Assert.Equal(2.5, Sst.DiasHabiles(lunes, Sst.FinReposo(lunes, 2.5), 2.5));
 
             Feriados.GuardarAjuste(new DateTime(2027, 6, 16), "AGREGAR", "Puente decretado");
             Assert.Contains(Feriados.DelAnio(2027), d => d.Fecha == new DateTime(2027, 6, 16) && d.Origen == "AGREGADO");
@@ -516,6 +518,12 @@ namespace Calnevex.Tests
             var r = Db.T("Casos").Filas[f.R.Clave];
             Assert.Equal(Casos.ABIERTO, r["ESTADO"]);
             Assert.Equal(hoy.AddDays(9), r.Fecha("FECHA_FIN"));
+            // FormCasos' repair: the restriction case the consultation also asks for is rebuilt,
+            // and the extended leave case stays as it is.
+            h.Set("¿REUBICACIÓN / INDICACIÓN?", "SI"); Db.Guardar(h, false);
+            Casos.CompletarDesdeOrigenes();
+            Assert.Equal(hoy.AddDays(9), Db.T("Casos").Filas[f.R.Clave].Fecha("FECHA_FIN"));
+            Assert.True(Db.T("Casos").Filas.ContainsKey("CASO-RES-" + h.Clave));
             Casos.RegistrarValoracion(r, hoy, "ALTA - REINTEGRO NORMAL", DateTime.MinValue, "reintegra");
             r = Db.T("Casos").Filas[f.R.Clave];
             Assert.Equal(Casos.ALTA, r["ESTADO"]);
