@@ -91,8 +91,8 @@ public static class Usuarios
         // The expiry clock starts after the mail is sent, before the user closes the notice.
         DateTime vence = DateTime.Now;
         Tema.Info(w, "Se envió un código de 6 números a " + Ocultar(dest) + ".\nRevise su correo (también la carpeta de correo no deseado). Vence en " + MinutosCodigo + " minutos.");
-        for (int i = 1; i <= 3; i++)
-        { var t = FormPin.Pedir(w, "Escriba el código enviado a " + Ocultar(dest) + " (intento " + i + " de " + 3 + "):", false, 6);
+        for (int i = 1; i <= MaxIntentos; i++)
+        { var t = FormPin.Pedir(w, "Escriba el código enviado a " + Ocultar(dest) + " (intento " + i + " de " + MaxIntentos + "):", false, 6);
             if (t == null) return false;
             // Expiry is checked after each entry, so a correct code typed after 15 minutes is
             // still rejected.
@@ -100,8 +100,8 @@ public static class Usuarios
             // The code is compared as text, so leading zeros count and "4217" does not match
             // "004217".
             if (t == cod) return CrearPinNuevo(w, p);
-            if (i < 3) Tema.Error(w, "Código incorrecto."); }
-        Tema.Error(w, "Código incorrecto " + 3 + " veces."); return false; }
+            if (i < MaxIntentos) Tema.Error(w, "Código incorrecto."); }
+        Tema.Error(w, "Código incorrecto " + MaxIntentos + " veces."); return false; }
 
     public static bool CrearPinNuevo(IWin32Window w, Persona p)
     { var a = FormPin.Pedir(w, "Código correcto. Escriba su PIN nuevo (4 a 6 dígitos):");
