@@ -113,10 +113,11 @@ namespace Calnevex
                 catch { throw new Exception("La base está abierta en otra computadora. Cierre CALNEVEX allí y vuelva a intentar."); }
             }
             string clave = Generar();
-            Db.Proteger(rutaBase, clave);
-            // The key is saved right after protecting so it is never lost. The reopen check then
-            // confirms that the database really accepts it.
+            // The key is saved before protecting so it is never lost: when it cannot be written the
+            // base stays without a password. The reopen check then confirms that the database
+            // really accepts it.
             Guardar(rutaBase, clave);
+            Db.Proteger(rutaBase, clave);
             if (!Abre(rutaBase, clave)) throw new Exception("La base quedó protegida pero no abre con la clave nueva.");
             return clave;
         }

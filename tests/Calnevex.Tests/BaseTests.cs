@@ -71,6 +71,12 @@ namespace Calnevex.Tests
             Instalacion.CrearBaseVacia(Carpeta(), Semilla);
             string ruta = Cfg.RutaBase;
             Assert.True(ClaveBase.SinClave(ruta));
+            // a key file that cannot be written leaves the base without a password
+            string archivo = (string)typeof(ClaveBase).GetMethod("Archivo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { ruta });
+            Directory.CreateDirectory(archivo);
+            Assert.ThrowsAny<Exception>(() => ClaveBase.Preparar(null));
+            Assert.True(ClaveBase.SinClave(ruta));
+            Directory.Delete(archivo);
             Assert.True(ClaveBase.Preparar(null));
             string clave = ClaveBase.Leer();
             Assert.Equal(ClaveBase.Largo, clave.Length);
