@@ -132,9 +132,9 @@ public class FormEvento : Form {
         if (evento != null) { var bPdf = Tema.Btn(this, "Informe en PDF", 16, 670, 150, Tema.Azul); bPdf.Height = 30;
             bPdf.Click += (s, e) => { try { Cursor = Cursors.WaitCursor;
                     // The report reads follow-ups, so it is synced first; the row passed is the
-                    // one loaded at opening.
+                    // newest one, with leave saved by the citation and linked-leave dialogs.
                     Db.Sincronizar("EventoSeguimientos");                   // con las citas y reposos recientes
-                    var p = Informes.Accidente(reg, Sesion.Usuario); Cursor = Cursors.Default; Ui.Abrir(p);
+                    var p = Informes.Accidente(Actual(), Sesion.Usuario); Cursor = Cursors.Default; Ui.Abrir(p);
                 } catch (Exception x) { Cursor = Cursors.Default; Tema.Error(this, "No se pudo generar el informe: " + x.Message); } }; }
         var bC = Tema.Btn(this, "Cancelar", 714, 670, 110); bC.Height = 30;
         bG.Click += (s, e) => Guardar();

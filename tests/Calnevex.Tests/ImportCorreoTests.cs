@@ -113,11 +113,14 @@ namespace Calnevex.Tests
             Assert.Contains(ev.Clave + "_NotificacionDescanso.pdf", eml);
             Assert.Equal(1, Adjuntos(eml));
 
-            // The event window's "Informe en PDF" writes the same report and tells of no failure.
+            // The event window's "Informe en PDF" writes the same report and tells of no failure,
+            // with the leave extended by a citation after the window opened.
             File.Delete(informe);
             using (var f = new FormEvento(ev, null))
-                Sistema.Ventanas(() => { f.Show(); f.Controls.OfType<Button>().Single(b => b.Text == "Informe en PDF").PerformClick(); });
-            Assert.True(File.Exists(informe));
+                Sistema.Ventanas(() => { f.Show();
+                    Sst.GuardarSeguimiento(ev.Clave, DateTime.Today, "En Seguimiento", "", DateTime.Today.AddDays(3), 2, DateTime.Today.AddDays(5), "", "cita", "");
+                    f.Controls.OfType<Button>().Single(b => b.Text == "Informe en PDF").PerformClick(); });
+            Assert.Contains(Seg.F(DateTime.Today.AddDays(4)) + "  /", Encoding.GetEncoding(1252).GetString(File.ReadAllBytes(informe)));
         }
 
         // job 37: a LISTAS_SST sheet with only its header is refused and nothing is stored
