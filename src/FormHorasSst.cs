@@ -10,6 +10,8 @@ namespace Calnevex
     public class FormHorasSst : Form
     {
         private DataGridView g;
+        // Keys of the records shown at opening: only these can be deleted by removing their row.
+        private System.Collections.Generic.HashSet<string> cargadas = new System.Collections.Generic.HashSet<string>();
 
         public FormHorasSst()
         {
@@ -46,7 +48,8 @@ namespace Calnevex
                 // ones are added so the cell shows no DataError.
                 var emp = r["EMPRESA"].ToUpperInvariant();
                 if (!colEmp.Items.Contains(emp) && emp != "") colEmp.Items.Add(emp);
-                g.Rows.Add(r.Num("AÑO").ToString(), r.Num("MES").ToString(), emp, r.Num("TRABAJADORES").ToString(), r.Num("HORAS_HOMBRE").ToString());
+                g.Rows[g.Rows.Add(r.Num("AÑO").ToString(), r.Num("MES").ToString(), emp, r.Num("TRABAJADORES").ToString(), r.Num("HORAS_HOMBRE").ToString())].Tag = r.Clave;
+                cargadas.Add(r.Clave);
             }
 
             var b = Tema.Btn(this, "Guardar", 694, 478, 110, Tema.Verde, 30);
@@ -69,11 +72,11 @@ namespace Calnevex
                 {
                     if (f.IsNewRow) continue;
                     int an, me;
-                    // Rows with a non-numeric year or a month outside 1 to 12 are skipped, and
-                    // their stored record is then deleted by the loop below as if removed.
-                    if (!int.TryParse(Convert.ToString(f.Cells[0].Value), out an) || !int.TryParse(Convert.ToString(f.Cells[1].Value), out me) || me < 1 || me > 12) continue;
+                    // Rows with a non-numeric year, a month outside 1 to 12 or no company are
+                    // skipped, and the record they were loaded from is kept as it was.
+                    if (!int.TryParse(Convert.ToString(f.Cells[0].Value), out an) || !int.TryParse(Convert.ToString(f.Cells[1].Value), out me) || me < 1 || me > 12) { vistas.Add(Convert.ToString(f.Tag)); continue; }
                     var emp = Convert.ToString(f.Cells[2].Value).Trim().ToUpperInvariant();
-                    if (emp == "") continue;
+                    if (emp == "") { vistas.Add(Convert.ToString(f.Tag)); continue; }
                     double tr, hh;
                     // A comma is accepted as the decimal separator; unparsable text is saved as 0.
                     double.TryParse(Convert.ToString(f.Cells[3].Value).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out tr);
@@ -96,8 +99,8 @@ namespace Calnevex
                         Db.Guardar(r); cambios++;
                     }
                 }
-                // las filas borradas de la grilla se quitan también de la base
-                foreach (var k in Sst.TH.Filas.Keys.Where(k => !vistas.Contains(k)).ToList()) { Db.Guardar(Sst.TH.Filas[k].Copia(), true); cambios++; }
+                // las filas borradas de la grilla se quitan también de la base (solo las que se mostraron)
+                foreach (var k in Sst.TH.Filas.Keys.Where(k => cargadas.Contains(k) && !vistas.Contains(k)).ToList()) { Db.Guardar(Sst.TH.Filas[k].Copia(), true); cambios++; }
                 Tema.Info(this, cambios == 0 ? "No hubo cambios." : "Se guardaron " + cambios + " cambio(s).");
                 DialogResult = DialogResult.OK; Close();
             }

@@ -366,9 +366,7 @@ namespace Calnevex.Tests
             int y = DateTime.Today.Year - 1;
             var pac = Sistema.Trabajador("0934567890", "RIOS PAZ", "LUIS ALBERTO");
             // Como FormHorasSst.Guardar: marzo con 50 trabajadores y 8000 horas.
-            var h = Sst.TH.Nuevo(y + "-03|" + EMPRESA);
-            h.Set("AÑO", (double)y); h.Set("MES", 3d); h.Set("EMPRESA", EMPRESA); h.Set("TRABAJADORES", 50d); h.Set("HORAS_HOMBRE", 8000d);
-            Db.Guardar(h);
+            Guardar(y, 3);
             var lunes = new DateTime(y, 3, 10); while (lunes.DayOfWeek != DayOfWeek.Monday) lunes = lunes.AddDays(1);
             Evento(pac, Sst.ACC, lunes.AddDays(-3), 3, lunes);
             Evento(pac, Sst.INC, lunes, 0, DateTime.MinValue);
@@ -402,6 +400,26 @@ namespace Calnevex.Tests
                 Assert.IsAssignableFrom<System.Windows.Forms.ComboBox>(g.EditingControl);
                 f.Close();
             }
+            // A month saved by another user after the window opened, and a row whose month is
+            // mistyped, both stay in the base.
+            int y = DateTime.Today.Year - 1;
+            Guardar(y, 3);
+            using (var f = new FormHorasSst())
+            {
+                f.Show();
+                Guardar(y, 4);
+                f.Controls.OfType<System.Windows.Forms.DataGridView>().Single().Rows[0].Cells[1].Value = "13";
+                Sistema.Responder(() => f.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Guardar").PerformClick(), "OK");
+            }
+            Db.Sincronizar("SstHoras");
+            Assert.Equal(new[] { y + "-03|" + EMPRESA, y + "-04|" + EMPRESA }, Sst.TH.Filas.Keys.OrderBy(k => k));
+        }
+
+        static void Guardar(int y, int mes)
+        {
+            var h = Sst.TH.Nuevo(y + "-" + mes.ToString("00") + "|" + EMPRESA);
+            h.Set("AÑO", (double)y); h.Set("MES", (double)mes); h.Set("EMPRESA", EMPRESA); h.Set("TRABAJADORES", 50d); h.Set("HORAS_HOMBRE", 8000d);
+            Db.Guardar(h);
         }
 
         [Fact]
